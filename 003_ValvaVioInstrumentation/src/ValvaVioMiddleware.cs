@@ -152,7 +152,7 @@ namespace ValvaVio.Instrumentation
             catch (Exception e)
             {
                 _scope.Trace(TracingScope.LogLevel.Debug, 30, "HttpInstrumentationModule.OnBeginRequest(): exception " + e.Message + " thrown");
-                _scope.Trace(TracingScope.LogLevel.Everything, 22, e.StackTrace);
+                _scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
             }
         }
 
@@ -296,7 +296,7 @@ namespace ValvaVio.Instrumentation
             catch (Exception e)
             {
                 _scope.TraceFormat(TracingScope.LogLevel.Debug, 108, "getHttpKeyValues(): Failed while aggregating http key values. {0}", e.Message);
-                _scope.Trace(TracingScope.LogLevel.Everything, 22, e.StackTrace);
+                _scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
             }
             return kvs;
         }

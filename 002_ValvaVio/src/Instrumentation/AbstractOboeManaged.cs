@@ -1228,7 +1228,7 @@ namespace ValvaVio.Instrumentation
                 else
                 {
                     // disabled mode takes precedence
-                    if (customTracingMode == TracingModes.TRACE_DISABLED)
+                    if (customTracingMode == TracingModes.Disabled)
                         customSampleRate = -1;
                 }
 
@@ -2483,7 +2483,7 @@ namespace ValvaVio.Instrumentation
             
             // A warning is logged and empty is returned only when there is neither a current
             // context nor a non-trace id.
-            if (XTraceContext.IsTraceIdsNotSet(xtraceContext) && string.IsNullOrEmpty(nonTraceId)) {
+            if ((xtraceContext == null || XTraceContext.IsTraceIdsNotSet(xtraceContext)) && string.IsNullOrEmpty(nonTraceId)) {
                 Scope.Trace(TracingScope.LogLevel.Warning, 113, "ValvaVio.Trace.XTraceContext.Current(): Failed to get current trace Id.");
                 return string.Empty;
             }

@@ -1,5 +1,6 @@
 using ValvaVio.Instrumentation.Helpers;
 using System.Collections.Generic;
+using ValvaVio.Instrumentation.Internal;
 
 namespace ValvaVio.Instrumentation
 {

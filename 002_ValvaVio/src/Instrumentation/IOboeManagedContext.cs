@@ -1,4 +1,5 @@
 using System;
+using ValvaVio.Instrumentation.Internal;
 
 namespace ValvaVio.Instrumentation
 {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Runtime.CompilerServices;
+using ValvaVio.Instrumentation.Internal;
 
 namespace ValvaVio.Instrumentation
 {

@@ -253,7 +253,8 @@ namespace ValvaVio.Instrumentation
         {
             string entryAssemblyName = string.Empty;
 
-            entryAssemblyName = Assembly.GetEntryAssembly().GetName().Name;
+            // Under ASP.NET there is no entry assembly: the process name stands in for it.
+            entryAssemblyName = Assembly.GetEntryAssembly()?.GetName().Name ?? Process.GetCurrentProcess().ProcessName;
             string invalidFilename = new string(System.IO.Path.GetInvalidFileNameChars())
                 + new string(System.IO.Path.GetInvalidPathChars());
             for (int i = 0; i < invalidFilename.Length; i++)

@@ -1,4 +1,5 @@
 using System.Reflection;
+using ValvaVio.Instrumentation.Implementation.Handler;
 
 namespace ValvaVio.Instrumentation.Handler
 {

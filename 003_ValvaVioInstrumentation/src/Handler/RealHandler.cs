@@ -2,13 +2,14 @@ using ValvaVio.Instrumentation.Helpers;
 using ValvaVio.Instrumentation.Internal;
 using System;
 using System.Collections.Generic;
+using ValvaVio.Instrumentation.Handler;
 
-namespace ValvaVio.Instrumentation.Handler
+namespace ValvaVio.Instrumentation.Implementation.Handler
 {
     /// <summary>
     /// RealHandler implements the real functionality for ValvaVio instrumentation agent
     /// </summary>
-    internal partial class RealHandler : IInstrumentationAPI
+    public partial class RealHandler : IInstrumentationAPI
     {
         /// <summary>
         /// Initialize RealHandler instance

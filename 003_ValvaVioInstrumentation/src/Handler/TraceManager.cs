@@ -27,7 +27,7 @@ namespace ValvaVio.Instrumentation.Handler
                 if (ExternalHelper.CheckProfilerEnvironmentVariables(_scope, true, false))
                 {
                     _noOperationMode = true;
-                    _scope.TraceFormat(TracingScope.LogLevel.Always, 0, "Automatic instrumentation is being used.");
+                    _scope.TraceFormat(TracingScope.LogLevel.Info, 0, "Automatic instrumentation is being used.");
                     return;
                 }
                 // No-op mode is on whenever Init reports failure.

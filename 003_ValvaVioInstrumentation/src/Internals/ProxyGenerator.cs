@@ -26,19 +26,8 @@ namespace ValvaVio.Instrumentation.Internals
 
             AssemblyName assemblyName = new AssemblyName("ValvaVioDynamicProxyAssembly");
             AssemblyBuilder assemblyBuilder =
-                AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
-            ModuleBuilder moduleBuilder = null;
-            bool failed = true;
-            try
-            {
-                // First tries the overload that takes a file name; if it throws, the name-only
-                // overload is used.
-                moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name, assemblyName.Name + ".dll");
-                failed = false;
-            }
-            catch { }
-            if (failed)
-                moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name);
+                AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
+            ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name);
             // The name is fixed, but each call defines a new dynamic assembly, so the same type
             // name never collides.
             TypeBuilder typeBuilder = moduleBuilder.DefineType("ProxyObject_0");
