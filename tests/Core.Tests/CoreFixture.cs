@@ -1,8 +1,8 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
-using System.Text.Json;
 using ValvaVio.Instrumentation.Internal;
+using ValvaVio.Tests;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -21,49 +21,23 @@ namespace Core.Tests
     <transaction type=""TransactionName"" regex=""^Quiet\."" metricsEnabled=""false"" />
   </transactionSettings>";
 
-        public static string CollectorPath { get; private set; }
-
         [ModuleInitializer]
         internal static void SetUp()
         {
             string root = Directory.CreateTempSubdirectory("valvavio-core-tests").FullName;
-            CollectorPath = Path.Combine(root, "collector.json");
+            Collector.Path = Path.Combine(root, "collector.json");
             Environment.SetEnvironmentVariable("VALVAVIO_HOME_APM_DOTNET",
                 WriteHome("<add key=\"TracingMode\" value=\"Enabled\" /><add key=\"SampleRate\" value=\"1000000\" />", Rules));
             Environment.SetEnvironmentVariable("VALVAVIO_SERVICE_KEY", "test-token:Core Tests");
             Environment.SetEnvironmentVariable("VALVAVIO_REPORTER", "file");
-            Environment.SetEnvironmentVariable("VALVAVIO_COLLECTOR", CollectorPath);
+            Environment.SetEnvironmentVariable("VALVAVIO_COLLECTOR", Collector.Path);
         }
 
         public static string WriteHome(string appSettings, string rules = "")
         {
             string home = Directory.CreateTempSubdirectory("home").FullName;
-            File.WriteAllText(Path.Combine(home, "agent.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
-<configuration>
-  <configSections>
-    <section name=""transactionSettings"" type=""System.Configuration.IgnoreSection"" />
-  </configSections>
-  <appSettings><add key=""LogLevel"" value=""Debug"" />{appSettings}</appSettings>{rules}
-</configuration>");
+            Home.WriteAgentConfig(home, appSettings, rules);
             return home;
-        }
-
-        public static List<JsonElement> Lines()
-        {
-            return File.ReadAllLines(CollectorPath).Select(line => JsonDocument.Parse(line).RootElement).ToList();
-        }
-
-        /// <summary>The events of the trace (task id) of the given X-Trace id, in order.</summary>
-        public static List<JsonElement> Events(string xtraceId)
-        {
-            return Lines().Where(line => line.TryGetProperty("X-Trace", out var id) &&
-                id.GetString().Substring(2, 40) == xtraceId.Substring(2, 40)).ToList();
-        }
-
-        public static JsonElement Metric(string property, string value)
-        {
-            return Lines().Last(line => line.TryGetProperty("Metric", out _) &&
-                line.TryGetProperty(property, out var found) && found.GetString() == value);
         }
 
         /// <summary>

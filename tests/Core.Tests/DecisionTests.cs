@@ -2,6 +2,7 @@ using ValvaVio.Instrumentation;
 using ValvaVio.Instrumentation.Helpers;
 using ValvaVio.Instrumentation.Internal;
 using static Core.Tests.CoreFixture;
+using static ValvaVio.Tests.Collector;
 
 namespace Core.Tests
 {

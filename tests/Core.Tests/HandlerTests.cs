@@ -1,9 +1,9 @@
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using ValvaVio.Instrumentation;
 using ValvaVio.Instrumentation.Handler;
 using ValvaVio.Instrumentation.Internal;
 using static Core.Tests.CoreFixture;
+using static ValvaVio.Tests.Collector;
 
 namespace Core.Tests
 {
@@ -15,8 +15,6 @@ namespace Core.Tests
         private readonly IInstrumentationAPI handler = HandlerFactory.CreateHandler();
 
         private static string Id(string flags) => "2B" + Guid.NewGuid().ToString("N").ToUpper() + "00000000" + "1234567890ABCDEF" + flags;
-
-        private static string Op(JsonElement e) => e.GetProperty("X-Trace").GetString().Substring(42, 16);
 
         [Fact]
         public void TraceWithEntryInfoAndExitEventsEndsOnTheRootSpanExitId()
@@ -32,10 +30,7 @@ namespace Core.Tests
             var events = Events(rootSpanExitId);
             Assert.Equal(new[] { "entry", "entry", "info", "exit", "exit" }, events.Select(e => e.GetProperty("Label").GetString()));
             Assert.False(events[0].TryGetProperty("Edge", out _));
-            for (int i = 1; i < events.Count; i++)
-            {
-                Assert.Equal(Op(events[i - 1]), events[i].GetProperty("Edge").GetString());
-            }
+            AssertChained(events);
             Assert.Equal("ada", events[0].GetProperty("Customer").GetString());
             Assert.Equal("select 1", events[1].GetProperty("Query").GetString());
             Assert.Contains("HandlerTests", events[1].GetProperty("Backtrace").GetString());
