@@ -19,3 +19,10 @@ dotnet test tests/Sdk.Tests/Sdk.Tests.csproj -e VALVAVIO_HOME_APM_DOTNET="$home"
 # No-operation mode, each in a process of its own: automatic instrumentation on, and no core in the home folder.
 dotnet test tests/Sdk.Tests/Sdk.Tests.csproj --no-build -e VALVAVIO_HOME_APM_DOTNET="$home" -e CORECLR_ENABLE_PROFILING=1 --filter Category=NoOperationMode
 dotnet test tests/Sdk.Tests/Sdk.Tests.csproj --no-build -e VALVAVIO_HOME_APM_DOTNET="$(mktemp -d)" --filter Category=NoOperationMode
+
+# The classic ASP.NET module, ValvaVio.Agent (net48), and its tests under Mono: they serve the
+# example site (examples/aspnet) with fastcgi-mono-server4 behind nginx, and send it requests.
+dotnet build 001_ValvaVio/ValvaVio.Agent.csproj
+dotnet build tests/Agent.Tests/Agent.Tests.csproj
+packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/Agent.Tests/bin/Debug/net48/Agent.Tests.dll

@@ -7,11 +7,11 @@ namespace ValvaVio.Tests
     /// </summary>
     public static class Collector
     {
-        public static string Path { get; set; }
+        public static string FilePath { get; set; }
 
         public static List<JsonElement> Lines()
         {
-            return File.ReadAllLines(Path).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+            return File.ReadAllLines(FilePath).Select(line => JsonDocument.Parse(line).RootElement).ToList();
         }
 
         /// <summary>The events of the trace (task id) of the given X-Trace id, in order.</summary>

@@ -25,12 +25,12 @@ namespace Core.Tests
         internal static void SetUp()
         {
             string root = Directory.CreateTempSubdirectory("valvavio-core-tests").FullName;
-            Collector.Path = Path.Combine(root, "collector.json");
+            Collector.FilePath = Path.Combine(root, "collector.json");
             Environment.SetEnvironmentVariable("VALVAVIO_HOME_APM_DOTNET",
                 WriteHome("<add key=\"TracingMode\" value=\"Enabled\" /><add key=\"SampleRate\" value=\"1000000\" />", Rules));
             Environment.SetEnvironmentVariable("VALVAVIO_SERVICE_KEY", "test-token:Core Tests");
             Environment.SetEnvironmentVariable("VALVAVIO_REPORTER", "file");
-            Environment.SetEnvironmentVariable("VALVAVIO_COLLECTOR", Collector.Path);
+            Environment.SetEnvironmentVariable("VALVAVIO_COLLECTOR", Collector.FilePath);
         }
 
         public static string WriteHome(string appSettings, string rules = "")

@@ -23,11 +23,11 @@ namespace Sdk.Tests
             {
                 throw new InvalidOperationException("Set VALVAVIO_HOME_APM_DOTNET to a home folder (./build.sh publishes the core into one).");
             }
-            Collector.Path = Path.Combine(home, "collector-" + Guid.NewGuid().ToString("N") + ".json");
+            Collector.FilePath = Path.Combine(home, "collector-" + Guid.NewGuid().ToString("N") + ".json");
             Home.WriteAgentConfig(home, "<add key=\"TracingMode\" value=\"Enabled\" /><add key=\"SampleRate\" value=\"1000000\" />");
             Environment.SetEnvironmentVariable("VALVAVIO_SERVICE_KEY", "test-token:sdk-tests");
             Environment.SetEnvironmentVariable("VALVAVIO_REPORTER", "file");
-            Environment.SetEnvironmentVariable("VALVAVIO_COLLECTOR", Collector.Path);
+            Environment.SetEnvironmentVariable("VALVAVIO_COLLECTOR", Collector.FilePath);
         }
 
         /// <summary>

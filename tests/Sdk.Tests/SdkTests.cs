@@ -195,7 +195,7 @@ namespace Sdk.Tests
             Assert.False(response.Headers.Contains("X-Trace"));
             Assert.Equal(500, (int)(await client.GetAsync("/fail")).StatusCode);
             Assert.Single(thrown);
-            Assert.False(File.Exists(ValvaVio.Tests.Collector.Path));
+            Assert.False(File.Exists(ValvaVio.Tests.Collector.FilePath));
         }
     }
 }

@@ -13,6 +13,7 @@ using System.Configuration.Install;
 using System.Security.Principal;
 using System.Security;
 using ValvaVio.Instrumentation;
+using ValvaVio.Instrumentation.Internal;
 
 
 namespace ValvaVio.Agent
@@ -78,7 +79,7 @@ namespace ValvaVio.Agent
         {
             try
             {
-                scope.Trace(TracingScope.LogLevel.FINE, 20, "HttpInstrumentationModule.Init(): Invoked.");
+                scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpInstrumentationModule.Init(): Invoked.");
 
                 // This becomes necesary when Integrated Pipeline mode is configured
                 // at runtime in Application_Start (because HttpRuntime.UsingIntegratedPipeline
@@ -92,7 +93,7 @@ namespace ValvaVio.Agent
 
                 if (HttpModuleHelper.IsProfilingEnabled(scope) == false)
                 {
-                    scope.Trace(TracingScope.LogLevel.ERROR, 10,
+                    scope.Trace(TracingScope.LogLevel.Error, 10,
                         "Profiling disabled; Not activating the HttpInstrumentationModule module.");
                     return;
                 }
@@ -112,7 +113,7 @@ namespace ValvaVio.Agent
                     // Force a reload of the settings.
                     OboeInit.ResetSettingsLoaded();
 
-                    scope.Trace(TracingScope.LogLevel.DEBUG, 20,
+                    scope.Trace(TracingScope.LogLevel.Debug, 20,
                         "HttpInstrumentationModule.Init() Application Pool is using Integrated Mode");
 
                     return;
@@ -131,9 +132,9 @@ namespace ValvaVio.Agent
             }
             catch (Exception e)
             {
-                scope.Trace(TracingScope.LogLevel.ERROR, 102, String.Format(
+                scope.Trace(TracingScope.LogLevel.Error, 102, String.Format(
                     "HttpInstrumentationModule.Init(): Unexpected exception occurred {0}", e.Message));
-                scope.Trace(TracingScope.LogLevel.INFO, 22, e.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Info, 22, e.StackTrace);
             }
         }
 
@@ -147,7 +148,7 @@ namespace ValvaVio.Agent
             {
                 // The hash code only pairs Begin and End log lines for the same context; it is not
                 // a unique request id.
-                scope.TraceFormat(TracingScope.LogLevel.DEBUG, 21, "Begin:{0}", (HttpContext.Current != null) ? HttpContext.Current.GetHashCode().ToString() : "HttpContext.Current=NULL;");
+                scope.TraceFormat(TracingScope.LogLevel.Debug, 21, "Begin:{0}", (HttpContext.Current != null) ? HttpContext.Current.GetHashCode().ToString() : "HttpContext.Current=NULL;");
 
                 //Just to be safe
                 if (HttpContext.Current == null)
@@ -160,9 +161,9 @@ namespace ValvaVio.Agent
             }
             catch (Exception ex)
             {
-                scope.Trace(TracingScope.LogLevel.ERROR, 30, String.Format("HttpInstrumentationModule.OnBeginRequest(): exception {0} thrown", ex.Message));
+                scope.Trace(TracingScope.LogLevel.Error, 30, String.Format("HttpInstrumentationModule.OnBeginRequest(): exception {0} thrown", ex.Message));
                 // May be too much to log in release, but helps visibility for now
-                scope.Trace(TracingScope.LogLevel.FINE, 22, ex.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
             }
         }
 
@@ -176,7 +177,7 @@ namespace ValvaVio.Agent
                     return;
                 }
 
-                scope.TraceFormat(TracingScope.LogLevel.FINE, 20, "OnEndRequest {0}", HttpContext.Current.GetHashCode());
+                scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OnEndRequest {0}", HttpContext.Current.GetHashCode());
 
                 // No exception is passed here; errors reach the helper separately through
                 // application_Error.
@@ -184,9 +185,9 @@ namespace ValvaVio.Agent
             }
             catch (Exception ex)
             {
-                scope.TraceFormat(TracingScope.LogLevel.ERROR, 30, "HttpInstrumentationModule.OnEndRequest(): exception {0} thrown", ex.Message);
+                scope.TraceFormat(TracingScope.LogLevel.Error, 30, "HttpInstrumentationModule.OnEndRequest(): exception {0} thrown", ex.Message);
                 // May be too much to log in release, but helps visibility for now
-                scope.Trace(TracingScope.LogLevel.FINE, 22, ex.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
             }
         }
 
@@ -214,9 +215,9 @@ namespace ValvaVio.Agent
             }
             catch (Exception ex)
             {
-                scope.TraceFormat(TracingScope.LogLevel.WARNING, 231, "HttpApplicationInstrumenter.OnError: Failed while attempting to initialize non-critical tasks. {0}", ex.Message);
+                scope.TraceFormat(TracingScope.LogLevel.Warning, 231, "HttpApplicationInstrumenter.OnError: Failed while attempting to initialize non-critical tasks. {0}", ex.Message);
                 // May be too much to log in release, but helps visibility for now
-                scope.Trace(TracingScope.LogLevel.FINE, 22, ex.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
             }
         }
     }

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Specialized;
 using System.Web;
+using ValvaVio.Agent;
 
 namespace ValvaVio.Instrumentation
 {
