@@ -11,21 +11,39 @@ namespace ValvaVio.Tests
 
         public static List<JsonElement> Lines()
         {
-            return File.ReadAllLines(FilePath).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+            return File.Exists(FilePath)
+                ? File.ReadAllLines(FilePath).Select(line => JsonDocument.Parse(line).RootElement).ToList()
+                : new List<JsonElement>();
+        }
+
+        /// <summary>
+        /// The lines that match, once there are at least the given number of them: a server may write
+        /// a request's last lines after its answer has left. Waits ten seconds at most.
+        /// </summary>
+        public static List<JsonElement> Lines(Func<JsonElement, bool> match, int atLeast)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(100))
+            {
+                List<JsonElement> lines = Lines().Where(match).ToList();
+                if (lines.Count >= atLeast || DateTime.UtcNow > until)
+                {
+                    return lines;
+                }
+            }
         }
 
         /// <summary>The events of the trace (task id) of the given X-Trace id, in order.</summary>
-        public static List<JsonElement> Events(string xtraceId)
+        public static List<JsonElement> Events(string xtraceId, int atLeast = 1)
         {
-            return Lines().Where(line => line.TryGetProperty("X-Trace", out var id) &&
-                id.GetString().Substring(2, 40) == xtraceId.Substring(2, 40)).ToList();
+            return Lines(line => line.TryGetProperty("X-Trace", out var id) &&
+                id.GetString().Substring(2, 40) == xtraceId.Substring(2, 40), atLeast);
         }
 
         /// <summary>The last metric whose property has the value.</summary>
         public static JsonElement Metric(string property, string value)
         {
-            return Lines().Last(line => line.TryGetProperty("Metric", out _) &&
-                line.TryGetProperty(property, out var found) && found.GetString() == value);
+            return Lines(line => line.TryGetProperty("Metric", out _) &&
+                line.TryGetProperty(property, out var found) && found.GetString() == value, 1).Last();
         }
 
         public static string Op(JsonElement e) => e.GetProperty("X-Trace").GetString().Substring(42, 16);

@@ -35,7 +35,7 @@ namespace Agent.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             string xtrace = response.Headers.GetValues("X-Trace").Single();
 
-            var events = Events(xtrace);
+            var events = Events(xtrace, 2);
             Assert.Equal(new[] { "entry", "exit" }, events.Select(e => Get(e, "Label")));
             Assert.All(events, e => Assert.Equal("IIS", Get(e, "Layer")));
             AssertChained(events);
@@ -55,7 +55,7 @@ namespace Agent.Tests
             var response = site.Get("/Default.aspx", "X-Trace", incoming);
 
             Assert.Equal(incoming.Substring(2, 40), response.Headers.GetValues("X-Trace").Single().Substring(2, 40));
-            Assert.Equal("1234567890ABCDEF", Get(Events(incoming)[0], "Edge"));
+            Assert.Equal("1234567890ABCDEF", Get(Events(incoming, 2)[0], "Edge"));
         }
 
         [Fact]
@@ -74,8 +74,8 @@ namespace Agent.Tests
             var response = site.Get("/Fail.aspx");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
 
-            var entry = Lines().Last(e => e.TryGetProperty("Request-Orig-URI", out var uri) && uri.GetString() == "/Fail.aspx");
-            var error = Events(Get(entry, "X-Trace")).Single(e => Get(e, "Label") == "error");
+            var entry = Lines(e => e.TryGetProperty("Request-Orig-URI", out var uri) && uri.GetString() == "/Fail.aspx", 1).Last();
+            var error = Events(Get(entry, "X-Trace"), 3).Single(e => Get(e, "Label") == "error");
             Assert.Equal(("System.InvalidOperationException", "example page failure"), (Get(error, "ErrorClass"), Get(error, "ErrorMsg")));
             Assert.True(Metric("TransactionName", "/Fail.aspx").GetProperty("HasError").GetBoolean());
         }

@@ -56,7 +56,7 @@ namespace Core.Tests
             Assert.Equal(new[] { "1234567890ABCDEF", unsampled }, handler.GetCurrentXTraceContext().Take(2));
             Assert.False(handler.CreateInfoEvent("core-continue", null, false));
             Assert.False(handler.EndTrace("core-continue", null, false));
-            Assert.Empty(Events(unsampled));
+            Assert.Empty(Events(unsampled, 0));
         }
 
         [Fact]

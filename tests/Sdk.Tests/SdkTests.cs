@@ -134,7 +134,7 @@ namespace Sdk.Tests
 
             var response = await client.GetAsync("/Orders/Show?id=4");
             string xtrace = response.Headers.GetValues("X-Trace").Single();
-            var events = Events(xtrace);
+            var events = Events(xtrace, 3);
             Assert.Equal(new[] { "entry", "info", "exit" }, Labels(events));
             AssertChained(events);
             Assert.Equal(await response.Content.ReadAsStringAsync(), events[1].GetProperty("X-Trace").GetString());
@@ -150,12 +150,12 @@ namespace Sdk.Tests
             request.Headers.Add("X-Trace", incoming);
             response = await client.SendAsync(request);
             Assert.Equal(incoming.Substring(2, 40), response.Headers.GetValues("X-Trace").Single().Substring(2, 40));
-            Assert.Equal("1234567890ABCDEF", Events(incoming)[0].GetProperty("Edge").GetString());
+            Assert.Equal("1234567890ABCDEF", Events(incoming, 2)[0].GetProperty("Edge").GetString());
 
             response = await client.GetAsync("/fail");
             Assert.Equal(500, (int)response.StatusCode);
             Assert.Equal("pipeline failure", Assert.Single(thrown).Message);
-            var error = Events(response.Headers.GetValues("X-Trace").Single()).Single(e => e.GetProperty("Label").GetString() == "error");
+            var error = Events(response.Headers.GetValues("X-Trace").Single(), 3).Single(e => e.GetProperty("Label").GetString() == "error");
             Assert.Equal("pipeline failure", error.GetProperty("ErrorMsg").GetString());
             Assert.True(Metric("TransactionName", "/fail").GetProperty("HasError").GetBoolean());
         }
