@@ -55,8 +55,12 @@ namespace Agent.Tests
                         break;
                     }
                 }
-                catch (AggregateException) when (DateTime.UtcNow < until && !process.HasExited)
+                catch (AggregateException)
                 {
+                }
+                if (DateTime.UtcNow > until || process.HasExited)
+                {
+                    throw new InvalidOperationException("The example site did not start on port " + port);
                 }
             }
         }
