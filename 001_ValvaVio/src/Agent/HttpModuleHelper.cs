@@ -58,8 +58,7 @@ namespace ValvaVio.Agent
             {
                 var kvs = new List<string> { new KeyValue("Request-Orig-URI", resolver.RawUrl).ToString() };
                 TraceDecisions.UpdateEventWithTriggerTraceData(scope, optionsResponse, kvs);
-                bool continued = !string.IsNullOrEmpty(xtraceId) && string.Equals(xtraceId, outXTraceId, StringComparison.OrdinalIgnoreCase);
-                bool started = continued
+                bool started = TraceDecisions.ContinuesIncomingTrace(xtraceId, outXTraceId)
                     ? AbstractOboeManaged.Instance.StartTrace(LAYER_NAME, kvs, xtraceId, xtraceId)
                     : AbstractOboeManaged.Instance.StartTrace(LAYER_NAME, kvs);
                 if (started)

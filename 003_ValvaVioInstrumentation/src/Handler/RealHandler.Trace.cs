@@ -38,7 +38,7 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
                 return false;
             }
 
-            if (!string.IsNullOrEmpty(xtraceId) && string.Equals(xtraceId, outxTraceId, StringComparison.OrdinalIgnoreCase))
+            if (TraceDecisions.ContinuesIncomingTrace(xtraceId, outxTraceId))
             {
                 return AbstractOboeManaged.Instance.StartTrace(layerName, kvs, xtraceId, edgeId);
             }

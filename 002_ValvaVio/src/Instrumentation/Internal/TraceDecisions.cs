@@ -432,6 +432,15 @@ namespace ValvaVio.Instrumentation.Internal
             return true;
         }
 
+        /// <summary>
+        /// Whether a traced request continues its incoming trace: the decision kept the incoming
+        /// X-Trace id. An id it could not continue gets a new trace instead.
+        /// </summary>
+        public static bool ContinuesIncomingTrace(string xtraceId, string outXTraceId)
+        {
+            return !string.IsNullOrEmpty(xtraceId) && string.Equals(xtraceId, outXTraceId, StringComparison.OrdinalIgnoreCase);
+        }
+
         public static bool IsXTraceKeyOption(string key)
         {
             if (string.IsNullOrEmpty(key))
