@@ -75,6 +75,10 @@ namespace Core.Tests
             Assert.Equal(aoTraceId, oboe.AoTraceId);
             Assert.Equal(xtrace, XTraceContext.CurrentTraceId());
             Assert.True(AbstractOboeManaged.TraceIdNotSampled(xtrace));
+
+            Assert.False(TraceDecisions.TraceThisRequest(scope, false, "", "", "not-a-guid", untraced, "", "", "", "", out _, out _, out _, out _, out aoTraceId, ref response));
+            Assert.NotEqual(Guid.Empty, aoTraceId);
+            Assert.Equal(aoTraceId, oboe.AoTraceId);
         }
 
         [Fact]

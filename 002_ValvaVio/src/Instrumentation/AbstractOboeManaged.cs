@@ -1520,10 +1520,11 @@ namespace ValvaVio.Instrumentation
         {
             Scope.Trace(TracingScope.LogLevel.Trace, 101, string.Format("OboeManaged.Init(): Invoked (Layer={0});", layer));
 
+            IntPtr[] parametersPass = null;
             try
             {
                 // Protect parameter array (transform managed string vector to unmanaged char pointer vector).
-                IntPtr[] parametersPass = UnmanagedPointers.Allocate(parameters);
+                parametersPass = UnmanagedPointers.Allocate(parameters);
 
                 string oboeLogFileName = string.Empty;
 
@@ -1639,9 +1640,6 @@ namespace ValvaVio.Instrumentation
                     parametersPass.Length,
                     proxyUrl) == OBOE_SUCCESS;
 
-                // Release the unmanaged pointers
-                UnmanagedPointers.Release(parametersPass);
-
                 // Set managed context only if required by async.
                 // By default, managed context is disabled.
                 if ((_oboeInitialized == true) && OboeInit.IsAsyncLocalContextEnabled == true)
@@ -1656,6 +1654,13 @@ namespace ValvaVio.Instrumentation
             {
                 Scope.Trace(TracingScope.LogLevel.Error, 102, $"Init(): Failed. " + $"{ex.Message};");
                 Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+            }
+            finally
+            {
+                if (parametersPass != null)
+                {
+                    UnmanagedPointers.Release(parametersPass);
+                }
             }
 
             return false;
@@ -1814,6 +1819,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public bool ReportError(string layer, List<string> parameters)
         {
+            IntPtr[] parametersPass = null;
             try
             {
                 Scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OboeManaged.ReportError(): Invoked (Layer={0});", layer);
@@ -1839,13 +1845,10 @@ namespace ValvaVio.Instrumentation
                 this.AddCustomServiceName(parameters);
 
                 // Prepare Unmanaged Parameters
-                IntPtr[] parametersPass = UnmanagedPointers.Allocate(parameters.ToArray());
+                parametersPass = UnmanagedPointers.Allocate(parameters.ToArray());
 
                 // Call Core API Log: HttpError
                 bool retVal = clr_oboe_report_error(layer, parametersPass, parametersPass.Length) == OBOE_SUCCESS;
-
-                // Release the unmanaged pointers
-                UnmanagedPointers.Release(parametersPass);
 
                 if (retVal == false)
                 {
@@ -1859,6 +1862,13 @@ namespace ValvaVio.Instrumentation
             {
                 Scope.Trace(TracingScope.LogLevel.Error, 115, $"OboeManaged.ReportError(): Failed. " + $"{ex.Message};");
                 Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+            }
+            finally
+            {
+                if (parametersPass != null)
+                {
+                    UnmanagedPointers.Release(parametersPass);
+                }
             }
 
             return false;
@@ -1874,6 +1884,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool ReportInfo(string layer, List<string> parameters)
         {
+            IntPtr[] parametersPass = null;
             try
             {
                 Scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OboeManaged.ReportInfo(): Invoked (Layer={0});", layer);
@@ -1890,13 +1901,10 @@ namespace ValvaVio.Instrumentation
                 this.AddCustomServiceName(parameters);
 
                 // Prepare Unmanaged Parameters
-                IntPtr[] parametersPass = UnmanagedPointers.Allocate(parameters.ToArray());
+                parametersPass = UnmanagedPointers.Allocate(parameters.ToArray());
 
                 // Call Core API Log: HttpInfo
                 bool retVal = clr_oboe_report_info(layer, parametersPass, parametersPass.Length) == OBOE_SUCCESS;
-
-                // Release the unmanaged pointers
-                UnmanagedPointers.Release(parametersPass);
 
                 if (retVal == false)
                 {
@@ -1910,6 +1918,13 @@ namespace ValvaVio.Instrumentation
             {
                 Scope.Trace(TracingScope.LogLevel.Error, 114, $"OboeManaged.ReportError(): Failed. " + $"{ex.Message};");
                 Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+            }
+            finally
+            {
+                if (parametersPass != null)
+                {
+                    UnmanagedPointers.Release(parametersPass);
+                }
             }
 
             return false;

@@ -227,10 +227,8 @@ namespace ValvaVio.Instrumentation
             if (keyValueElement != null)
             {
                 var logLevel = keyValueElement.Value;
-                // Enum.IsDefined is case-sensitive, but the Parse below ignores case. So a value
-                // such as "debug" is rejected here, and a numeric string like "4" is also rejected
-                // because it is a string, not a name.
-                if (!Enum.IsDefined(typeof(TracingScope.LogLevel), logLevel))
+                // A name in any case, such as "debug", or the number of a defined level, such as "4".
+                if (!Enum.TryParse(logLevel, true, out TracingScope.LogLevel parsedLevel) || !Enum.IsDefined(typeof(TracingScope.LogLevel), parsedLevel))
                 {
                     throw new LogSettingsException(string.Format("TracingScope: Unable to parsed LogLevel in agent.config: {0}. Defaulting to {1}.", logLevel, _tracingLevel.ToString()));
                 }

@@ -585,15 +585,15 @@ namespace ValvaVio.Instrumentation.Internal
         {
             _scope.Trace(TracingScope.LogLevel.Trace, TracingLayerId.OboeInit, $"OboeManaged.Init(): Invoked (Layer={layer});");
 
+            IntPtr[] arr = null;
             try
             {
                 // the following allocates a char** on the heap
-                IntPtr[] arr = UnmanagedPointers.Allocate(parameters);
+                arr = UnmanagedPointers.Allocate(parameters);
                 var logFilePath = $"{baseLogFilePath}_oboe_{DateTime.Now.ToString("yyyy-MM-dd")}.log";
                 // Only a zero return marks the library as initialized, and UpdateLogFileName
                 // checks this flag.
                 _oboeInitialized = clr_oboe_init(serviceKey, hostnameAlias, logLevel, logFilePath, layer, arr, arr.Length) == 0;
-                UnmanagedPointers.Release(arr);
 
                 return _oboeInitialized;
             }
@@ -601,6 +601,13 @@ namespace ValvaVio.Instrumentation.Internal
             {
                 _scope.Trace(TracingScope.LogLevel.Error, TracingLayerId.OboeInitException, $"Init(): Failed. {ex.Message};");
 				_scope.Trace(TracingScope.LogLevel.Trace, TracingLayerId.UtilException, ex.StackTrace);
+            }
+            finally
+            {
+                if (arr != null)
+                {
+                    UnmanagedPointers.Release(arr);
+                }
             }
             return false;
         }
@@ -633,6 +640,7 @@ namespace ValvaVio.Instrumentation.Internal
         [SecuritySafeCritical]
         public bool ReportError(string layer, string[] parameters)
         {
+            IntPtr[] arr = null;
             try
             {
                 _scope.TraceFormat(TracingScope.LogLevel.Trace, TracingLayerId.ExtAPI, "OboeManaged.ReportError(): Invoked (Layer={0});", layer);
@@ -644,9 +652,8 @@ namespace ValvaVio.Instrumentation.Internal
                 }
 
                 // the following allocates a char** on the heap
-                IntPtr[] arr = UnmanagedPointers.Allocate(parameters);
+                arr = UnmanagedPointers.Allocate(parameters);
                 bool success = clr_oboe_report_error(layer, arr, arr.Length) == 0;
-                UnmanagedPointers.Release(arr);
                 if (!success)
                 {
                     return success;
@@ -660,12 +667,20 @@ namespace ValvaVio.Instrumentation.Internal
                 _scope.Trace(TracingScope.LogLevel.Error, TracingLayerId.ReportErrorException, $"OboeManaged.ReportError(): Failed. {ex.Message};");
 				_scope.Trace(TracingScope.LogLevel.Trace, TracingLayerId.UtilException, ex.StackTrace);
 			}
+            finally
+            {
+                if (arr != null)
+                {
+                    UnmanagedPointers.Release(arr);
+                }
+            }
             return false;
         }
 
         [SecuritySafeCritical]
         public virtual bool ReportInfo(string layer, string[] parameters)
         {
+            IntPtr[] arr = null;
             try
             {
                 _scope.TraceFormat(TracingScope.LogLevel.Trace, TracingLayerId.ExtAPI, "OboeManaged.ReportInfo(): Invoked (Layer={0});", layer);
@@ -677,9 +692,8 @@ namespace ValvaVio.Instrumentation.Internal
                 }
 
                 // the following allocates a char** on the heap
-                IntPtr[] arr = UnmanagedPointers.Allocate(parameters);
+                arr = UnmanagedPointers.Allocate(parameters);
                 bool success = clr_oboe_report_info(layer, arr, arr.Length) == 0;
-                UnmanagedPointers.Release(arr);
                 if(!success)
                 {
                     return success;
@@ -692,6 +706,13 @@ namespace ValvaVio.Instrumentation.Internal
             {
                 _scope.Trace(TracingScope.LogLevel.Error, TracingLayerId.ReportInfoException, $"OboeManaged.ReportError(): Failed. {ex.Message};");
 				_scope.Trace(TracingScope.LogLevel.Trace, TracingLayerId.UtilException, ex.StackTrace);
+            }
+            finally
+            {
+                if (arr != null)
+                {
+                    UnmanagedPointers.Release(arr);
+                }
             }
             return false;
         }
@@ -731,7 +752,7 @@ namespace ValvaVio.Instrumentation.Internal
 
                 StringBuilder outXTraceID = new StringBuilder(256);
                 int clrOboe = clr_oboe_sample_layer(layer, destroyInt, xtrace, 
-                    customSampleRate, inTracingMode, outXTraceID, outXTraceID.MaxCapacity, 
+                    customSampleRate, inTracingMode, outXTraceID, outXTraceID.Capacity, 
                     out sampleRate, out sampleSource);
 
                 outXTraceId = outXTraceID.ToString();
@@ -933,7 +954,7 @@ namespace ValvaVio.Instrumentation.Internal
                     StringBuilder outXTrace = new StringBuilder(256);
                     // An empty layer is passed. Only the returned string is used, and the created
                     // context stays in native code for the following enter event.
-                    int asRC = clr_oboe_context_as_string(string.Empty, outXTrace, outXTrace.MaxCapacity);
+                    int asRC = clr_oboe_context_as_string(string.Empty, outXTrace, outXTrace.Capacity);
 
                     if (asRC == 0)
                     {
@@ -984,7 +1005,7 @@ namespace ValvaVio.Instrumentation.Internal
 
                 StringBuilder outEventId = new StringBuilder(256);
 
-                if (clr_oboe_context_generate_event_id(traceId, outEventId, outEventId.MaxCapacity) == 0)
+                if (clr_oboe_context_generate_event_id(traceId, outEventId, outEventId.Capacity) == 0)
                 {
                     eventId = outEventId.ToString();
                     return true;
@@ -1019,7 +1040,7 @@ namespace ValvaVio.Instrumentation.Internal
                 StringBuilder xtraceID = new StringBuilder(256);
                 StringBuilder edgeID = new StringBuilder(256);
 
-                if (clr_oboe_composite_context_as_string(string.Empty, xtraceID, xtraceID.MaxCapacity, edgeID, edgeID.MaxCapacity) == 0)
+                if (clr_oboe_composite_context_as_string(string.Empty, xtraceID, xtraceID.Capacity, edgeID, edgeID.Capacity) == 0)
                 {
                     xtraceId = xtraceID.ToString();
                     edgeId = edgeID.ToString();

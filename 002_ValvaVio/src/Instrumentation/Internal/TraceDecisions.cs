@@ -152,9 +152,8 @@ namespace ValvaVio.Instrumentation.Internal
             // Check if aotraceId was set on request or if we should generate one
             if (!String.IsNullOrEmpty(aotraceId))
             {
-                // The Guid constructor throws FormatException on a malformed id, so a bad incoming
-                // id propagates out of this method.
-                outAoTraceId = new Guid(aotraceId);
+                // A malformed incoming id gets a fresh one instead.
+                outAoTraceId = Guid.TryParse(aotraceId, out Guid parsedAoTraceId) ? parsedAoTraceId : Guid.NewGuid();
             }
             else
             {
@@ -346,9 +345,9 @@ namespace ValvaVio.Instrumentation.Internal
 
                     if (IsXTraceKeyOption(key))
                     {
-
-                        // Duplicates are checked on the original casing, so "ts" and "TS" are both
-                        // stored as separate entries.
+                        // Known keys are kept lowercase, so "TS" is found as "ts" and is a
+                        // duplicate of it.
+                        key = key.ToLower();
                         if (xtraceOptions.ParsedOptions.ContainsKey(key))
                         {
                             scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
@@ -394,7 +393,7 @@ namespace ValvaVio.Instrumentation.Internal
                     {
                         // Repeated flags are added each time they appear. A flag segment that
                         // trims to empty is recorded as an ignored empty flag.
-                        xtraceOptions.ParsedFlags.Add(key);
+                        xtraceOptions.ParsedFlags.Add(key.ToLower());
                     }
                     else
                     {
@@ -413,8 +412,7 @@ namespace ValvaVio.Instrumentation.Internal
                 }
             }
 
-            // Contains is case-sensitive, so a flag like "Trigger-Trace" passes the lowercase
-            // check above but does not set Trigger here.
+            // Known flags are kept lowercase, so a flag like "Trigger-Trace" sets Trigger too.
             if (xtraceOptions.ParsedFlags.Contains(TT_OPTION_TRIGGER_TRACE))
             {
                 xtraceOptions.RequestType = RequestType.Trigger;

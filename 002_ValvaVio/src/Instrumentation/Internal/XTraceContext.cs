@@ -51,10 +51,11 @@ namespace ValvaVio.Instrumentation.Internal
 
         public static string CurrentTraceId()
         {
-            if (Current == null) return string.Empty;
+            XTraceContext current = Current;
+            if (current == null) return string.Empty;
             // Prefers the non-trace id when one is set; otherwise returns the trace id, which is
             // empty for a non-traced context.
-            return (string.IsNullOrEmpty(Current.NonTraceId)) ? Current.XTraceId :  Current.NonTraceId;
+            return (string.IsNullOrEmpty(current.NonTraceId)) ? current.XTraceId :  current.NonTraceId;
         }
     }
 }
