@@ -193,7 +193,8 @@ namespace ValvaVio.Instrumentation
             string url = string.IsNullOrEmpty(transactionName) ? GetAbsoluteUri(context.Request, false) : string.Empty;
 
             // transaction metrics
-            var requestStartTime = (DateTime)context.Items[TRACE_START_TIME_KEY];
+            // Missing when BeginRequest failed before it kept the start time.
+            var requestStartTime = context.Items[TRACE_START_TIME_KEY] as DateTime? ?? DateTime.MinValue;
             if (requestStartTime != DateTime.MinValue)
             {
                 TimeSpan elapsedTime = DateTime.UtcNow - requestStartTime;

@@ -20,7 +20,7 @@ namespace Core.Tests
         public void TraceWithEntryInfoAndExitEventsEndsOnTheRootSpanExitId()
         {
             Assert.IsType<ValvaVio.Instrumentation.Implementation.Handler.RealHandler>(handler);
-            Assert.True(handler.StartTrace("core-job", "http://localhost/orders/7", new Dictionary<string, object> { { "Customer", "ada" } }, false));
+            Assert.True(handler.StartTrace("core-job", "http://localhost/orders/7", new Dictionary<string, object> { { "Customer", "ada" }, { "Note", null } }, false));
             string rootSpanExitId = handler.GetRootSpanExitId();
             Assert.True(handler.CreateEntryEvent("core-db", new Dictionary<string, object> { { "Query", "select 1" } }, true));
             Assert.True(handler.CreateInfoEvent("core-db", new Dictionary<string, object> { { "Rows", 1 } }, false));
@@ -31,7 +31,7 @@ namespace Core.Tests
             Assert.Equal(new[] { "entry", "entry", "info", "exit", "exit" }, events.Select(e => e.GetProperty("Label").GetString()));
             Assert.False(events[0].TryGetProperty("Edge", out _));
             AssertChained(events);
-            Assert.Equal("ada", events[0].GetProperty("Customer").GetString());
+            Assert.Equal(("ada", ""), (events[0].GetProperty("Customer").GetString(), events[0].GetProperty("Note").GetString()));
             Assert.Equal("select 1", events[1].GetProperty("Query").GetString());
             Assert.Contains("HandlerTests", events[1].GetProperty("Backtrace").GetString());
             Assert.Equal("1", events[2].GetProperty("Rows").GetString());
@@ -119,6 +119,23 @@ namespace Core.Tests
             handler.ContinueTrace(unsampled, unsampled, "core-log", "http://localhost/log", null, false);
             Assert.StartsWith($"ao.{unsampled.Substring(2)}-u-", handler.GetCurrentLogTraceId());
             Assert.Equal(string.Empty, handler.GetCurrentLogTraceId(true));
+        }
+
+        public interface IEchoApi
+        {
+            string Say(string text);
+        }
+
+        public class EchoHandler
+        {
+            public string Say(int number) => "number";
+            public string Say(string text) => text;
+        }
+
+        [Fact]
+        public void ProxyCallsTheOverloadWithTheInterfacesParameterTypes()
+        {
+            Assert.Equal("text", ValvaVio.Instrumentation.Internals.ProxyGenerator.CreateProxy<IEchoApi>(new EchoHandler()).Say("text"));
         }
 
         [Fact]

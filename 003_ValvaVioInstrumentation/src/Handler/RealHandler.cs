@@ -198,8 +198,8 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
             {
                 foreach (string key in data.Keys)
                 {
-                    // A null value in the dictionary throws here; the caller gets the exception.
-                    kvs.Add(string.Format("{0}:{1}", key, data[key].ToString()));
+                    // A null value gives an empty value.
+                    kvs.Add(string.Format("{0}:{1}", key, data[key]?.ToString()));
                 }
             }
 

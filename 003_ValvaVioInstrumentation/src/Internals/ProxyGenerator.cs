@@ -76,8 +76,8 @@ namespace ValvaVio.Instrumentation.Internals
                     methodIL.Emit(OpCodes.Ldarg, i);
                 }
 
-                // Calls directly on the concrete handler type, so a parameter type mismatch shows
-                // up only at run time.
+                // Calls directly on the concrete handler type, whose method has the interface
+                // method's parameter types.
                 methodIL.Emit(OpCodes.Callvirt, foundMethod); // _handler.<foundMethod>(<arg_1.... arg_n>
                 methodIL.Emit(OpCodes.Ret);
             }
@@ -109,15 +109,14 @@ namespace ValvaVio.Instrumentation.Internals
 
                     if (myParams.Length == interfaceParams.Length)
                     {
+                        bool sameTypes = true;
                         for (int i = 0; i < myParams.Length; ++i)
                         {
-                            // This break only leaves the type check; the method is returned below
-                            // even when the parameter types differ.
-                            if (!myParams[i].ParameterType.Equals(interfaceParams[i].ParameterType)) break;
+                            if (!myParams[i].ParameterType.Equals(interfaceParams[i].ParameterType)) { sameTypes = false; break; }
                         }
-                        // The first public method with the same name and the same number of
-                        // parameters is returned.
-                        return myMethodInfo;
+                        // The first public method with the same name and the same parameter types
+                        // is returned.
+                        if (sameTypes) return myMethodInfo;
                     }
                 }
             }

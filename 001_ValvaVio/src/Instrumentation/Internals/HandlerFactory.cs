@@ -165,8 +165,7 @@ namespace ValvaVio.Instrumentation.Internals
       }
 
       /// <summary>
-      /// Returns the first public method with the same name and parameter count. The type loop only
-      /// breaks out of itself, so a differing parameter type still returns that method.
+      /// Returns the first public method with the same name and parameter types.
       /// </summary>
       private static MethodInfo FindMethod(Type typeToSearch, MethodInfo interfaceMethod)
       {
@@ -182,14 +181,19 @@ namespace ValvaVio.Instrumentation.Internals
                if (methodParams.Length == interfaceMethodParams.Length)
                {
                   // Compare the parameter types (don't care about names)
+                  bool sameTypes = true;
                   for (int p = 0; p < methodParams.Length; p++)
                   {
                      if (!methodParams[p].ParameterType.Equals(interfaceMethodParams[p].ParameterType))
                      {
+                        sameTypes = false;
                         break;
                      }
                   }
-                  return method;
+                  if (sameTypes)
+                  {
+                     return method;
+                  }
                }
             }
          }
