@@ -1657,10 +1657,7 @@ namespace ValvaVio.Instrumentation
             }
             finally
             {
-                if (parametersPass != null)
-                {
-                    UnmanagedPointers.Release(parametersPass);
-                }
+                UnmanagedPointers.Release(parametersPass);
             }
 
             return false;
@@ -1865,10 +1862,7 @@ namespace ValvaVio.Instrumentation
             }
             finally
             {
-                if (parametersPass != null)
-                {
-                    UnmanagedPointers.Release(parametersPass);
-                }
+                UnmanagedPointers.Release(parametersPass);
             }
 
             return false;
@@ -1921,10 +1915,7 @@ namespace ValvaVio.Instrumentation
             }
             finally
             {
-                if (parametersPass != null)
-                {
-                    UnmanagedPointers.Release(parametersPass);
-                }
+                UnmanagedPointers.Release(parametersPass);
             }
 
             return false;

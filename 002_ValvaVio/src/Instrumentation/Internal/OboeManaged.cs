@@ -604,10 +604,7 @@ namespace ValvaVio.Instrumentation.Internal
             }
             finally
             {
-                if (arr != null)
-                {
-                    UnmanagedPointers.Release(arr);
-                }
+                UnmanagedPointers.Release(arr);
             }
             return false;
         }
@@ -669,10 +666,7 @@ namespace ValvaVio.Instrumentation.Internal
 			}
             finally
             {
-                if (arr != null)
-                {
-                    UnmanagedPointers.Release(arr);
-                }
+                UnmanagedPointers.Release(arr);
             }
             return false;
         }
@@ -709,10 +703,7 @@ namespace ValvaVio.Instrumentation.Internal
             }
             finally
             {
-                if (arr != null)
-                {
-                    UnmanagedPointers.Release(arr);
-                }
+                UnmanagedPointers.Release(arr);
             }
             return false;
         }

@@ -22,8 +22,14 @@ namespace System.Runtime.InteropServices
             return pointers;
         }
 
+        /// <summary>
+        /// A null array, as when Allocate was never reached, releases nothing.
+        /// </summary>
         public static void Release(IntPtr[] pointers)
         {
+            if (pointers == null)
+                return;
+
             try
             {
                 // Exceptions are swallowed, so a bad pointer stops freeing the remaining entries
