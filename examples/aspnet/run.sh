@@ -10,10 +10,10 @@ export VALVAVIO_HOME_APM_DOTNET="${VALVAVIO_HOME_APM_DOTNET:-$here/.valvavio}"
 home="$VALVAVIO_HOME_APM_DOTNET"
 
 make -s -C "$root/stubs/oboe"
-dotnet build "$root/001_ValvaVio/ValvaVio.Agent.csproj" -o "$here/bin" -v quiet -nologo
+dotnet build "$root/src/ValvaVio.Agent/ValvaVio.Agent.csproj" -o "$here/bin" -v quiet -nologo
 cp "$root/stubs/oboe/liboboe_4_0_0.so" "$here/bin/"
 mkdir -p "$home"
-[ -f "$home/agent.config" ] || cp "$root/002_ValvaVio/agent.config" "$home/agent.config"
+[ -f "$home/agent.config" ] || cp "$root/src/oboe.managed.core/agent.config" "$home/agent.config"
 [ -f "$home/tracelyzer.conf" ] || echo "clientid=8a3b5f0e-6c1d-4e2f-9a7b-0c1d2e3f4a5b" > "$home/tracelyzer.conf"
 
 export VALVAVIO_SERVICE_KEY="${VALVAVIO_SERVICE_KEY:-example-token:aspnet-example}"

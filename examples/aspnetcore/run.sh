@@ -8,8 +8,8 @@ home="$here/.valvavio"
 port="${PORT:-5080}"
 
 make -s -C "$root/stubs/oboe"
-dotnet publish "$root/002_ValvaVio/oboe.managed.core.csproj" -f net10.0 -o "$home/netcoreapp3.1" -v quiet -nologo
-cp "$root/002_ValvaVio/agent.config" "$home/agent.config"
+dotnet publish "$root/src/oboe.managed.core/oboe.managed.core.csproj" -f net10.0 -o "$home/netcoreapp3.1" -v quiet -nologo
+cp "$root/src/oboe.managed.core/agent.config" "$home/agent.config"
 echo "clientid=8a3b5f0e-6c1d-4e2f-9a7b-0c1d2e3f4a5b" > "$home/tracelyzer.conf"
 dotnet build "$here/AspNetCoreExample.csproj" -v quiet -nologo
 
