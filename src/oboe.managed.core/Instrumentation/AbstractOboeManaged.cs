@@ -611,14 +611,14 @@ namespace ValvaVio.Instrumentation
         /// <summary>
         /// Copies a double value into newly allocated unmanaged memory.
         /// </summary>
-        /// <param name="rawIpVal"></param>
+        /// <param name="value"></param>
         /// <returns></returns>
-        private static IntPtr ToPtr(double rawIpVal)
+        private static IntPtr ToPtr(double value)
         {
             // The buffer holds exactly the 8 bytes of a double. The caller owns it and must free
             // it with the matching global free.
             IntPtr doublePtr = Marshal.AllocHGlobal(8);
-            byte[] doubleByte = BitConverter.GetBytes(rawIpVal);
+            byte[] doubleByte = BitConverter.GetBytes(value);
             Marshal.Copy(doubleByte, 0, doublePtr, doubleByte.Length);
             return doublePtr;
         }
@@ -1003,7 +1003,7 @@ namespace ValvaVio.Instrumentation
                                 out key5, out value5, out key6, out value6, out key7, out value7,
                                 out key8, out value8, out key9, out value9, out key10, out value10);
 
-                bool result = clr_oboe_custom_metric_summary(
+                return clr_oboe_custom_metric_summary(
                     name,
                     value,
                     count,
@@ -1022,8 +1022,6 @@ namespace ValvaVio.Instrumentation
                     key8, value8,
                     key9, value9,
                     key10, value10) == OBOE_SUCCESS;
-
-                return result;
             }
             catch (Exception ex)
             {
@@ -1065,7 +1063,7 @@ namespace ValvaVio.Instrumentation
                                 out key5, out value5, out key6, out value6, out key7, out value7,
                                 out key8, out value8, out key9, out value9, out key10, out value10);
 
-                bool result = clr_oboe_custom_metric_increment(
+                return clr_oboe_custom_metric_increment(
                     name,
                     count,
                     has_host_tag,
@@ -1083,8 +1081,6 @@ namespace ValvaVio.Instrumentation
                     key8, value8,
                     key9, value9,
                     key10, value10) == OBOE_SUCCESS;
-
-                return result;
             }
             catch (Exception ex)
             {
@@ -1193,9 +1189,9 @@ namespace ValvaVio.Instrumentation
 
             try
             {
-                // The name notwithstanding, this is the destroy-context flag sent to the native
-                // decision call: 1 when destroying, 0 otherwise.
-                int has_error = 0;
+                // The destroy-context flag sent to the native decision call: 1 when destroying, 0
+                // otherwise.
+                int destroy_context = 0;
 
                 // Destroy entire context prior to sampling for a new trace (no incoming xtrace).
                 if (destroyContext == true)
@@ -1204,7 +1200,7 @@ namespace ValvaVio.Instrumentation
                     // context. The same flag tells the native call to destroy its context, passed
                     // as the value 1.
                     OboeManagedContext.ClearContext();
-                    has_error = 1;
+                    destroy_context = 1;
                 }
 
                 // Allocated buffer for the outgoing XTrace
@@ -1222,14 +1218,14 @@ namespace ValvaVio.Instrumentation
                 if (sampleCustom == false)
                 {
                     // Use auto/default configuration
-                    mode = -1;
-                    customSampleRate = -1;
+                    mode = OBOE_SETTINGS_UNSET;
+                    customSampleRate = OBOE_SETTINGS_UNSET;
                 }
                 else
                 {
                     // disabled mode takes precedence
                     if (customTracingMode == TracingModes.Disabled)
-                        customSampleRate = -1;
+                        customSampleRate = OBOE_SETTINGS_UNSET;
                 }
 
                 // The options-aware native call is used only when an options or signature header
@@ -1237,22 +1233,22 @@ namespace ValvaVio.Instrumentation
                 // object is left untouched.
                 if (xtraceOptions != null && (!string.IsNullOrEmpty(xtraceOptions.Options) || !string.IsNullOrEmpty(xtraceOptions.Signature)))
                 {
-                    int auth_status_0, request_provisioned_0;
-                    StringBuilder status_message_0 = new StringBuilder(256);
-                    StringBuilder auth_message_0 = new StringBuilder(256);
+                    int auth_status, request_provisioned;
+                    StringBuilder status_message = new StringBuilder(256);
+                    StringBuilder auth_message = new StringBuilder(256);
                     // Oboe Tracing Decisions with options
                     ret = clr_oboe_tracing_decisions(
-                        serviceName, has_error, xtrace, customSampleRate, mode, xtraceid_buffer, xtraceid_buffer.Capacity,
+                        serviceName, destroy_context, xtrace, customSampleRate, mode, xtraceid_buffer, xtraceid_buffer.Capacity,
                         xtraceOptions.CustomTriggerMode, (int)xtraceOptions.RequestType, xtraceOptions.Options, xtraceOptions.Signature, xtraceOptions.Timestamp,
-                        out sampleRate, out sampleSource, out doSample, out doMetricsInt, out request_provisioned_0,
-                        status_message_0, status_message_0.Capacity, out auth_status_0, auth_message_0, auth_message_0.Capacity);
+                        out sampleRate, out sampleSource, out doSample, out doMetricsInt, out request_provisioned,
+                        status_message, status_message.Capacity, out auth_status, auth_message, auth_message.Capacity);
 
                     // The response fields are filled before the return code is checked. The caller
                     // sees the status and auth messages even when the decision fails.
-                    xtraceOptionsResponse.RequestProvisioned = request_provisioned_0;
-                    xtraceOptionsResponse.StatusMessage = status_message_0.ToString();
-                    xtraceOptionsResponse.AuthStatus = auth_status_0;
-                    xtraceOptionsResponse.AuthMessage = auth_message_0.ToString();
+                    xtraceOptionsResponse.RequestProvisioned = request_provisioned;
+                    xtraceOptionsResponse.StatusMessage = status_message.ToString();
+                    xtraceOptionsResponse.AuthStatus = auth_status;
+                    xtraceOptionsResponse.AuthMessage = auth_message.ToString();
                     if (ret < 0)
                     {
                         Scope.TraceFormat(TracingScope.LogLevel.Warning, 112, "OboeManaged.SampleLayerCustom(): Request couldn't be sampled. clr_oboe_tracing_decisions failed with {0}.", ret);
@@ -1268,7 +1264,7 @@ namespace ValvaVio.Instrumentation
                 {
                     // no options header included
                     ret = clr_oboe_tracing_decisions_no_options(
-                        serviceName, has_error, xtrace, customSampleRate, mode, xtraceid_buffer, xtraceid_buffer.Capacity,
+                        serviceName, destroy_context, xtrace, customSampleRate, mode, xtraceid_buffer, xtraceid_buffer.Capacity,
                         out sampleRate, out sampleSource, out doSample, out doMetricsInt);
                     if (ret < 0)
                     {
@@ -1570,7 +1566,7 @@ namespace ValvaVio.Instrumentation
                 }
 
                 // The case that the user changed VALVAVIO_EC2_METADATA_TIMEOUT
-                if (ec2_metadata_timeout == -1)
+                if (ec2_metadata_timeout == OBOE_SETTINGS_UNSET)
                 {
                     ec2_metadata_timeout = ec2MetadataTimeout;
                 }
@@ -1593,15 +1589,14 @@ namespace ValvaVio.Instrumentation
                     }
                     else
                     {
-                        // Index of "//" in the URL, used to keep the scheme in the masked log
-                        // text.
-                        int colon = proxyUrl.IndexOf("//");
+                        // The scheme is kept in the masked log text.
+                        int schemeSeparator = proxyUrl.IndexOf("//");
                         int at = proxyUrl.IndexOf("@");
                         if (at > 0)
                         {
                             // hide user and password at logging
-                            string proxyMarked = string.Format("{0}***@{1}", proxyUrl.Substring(0, colon + 2), proxyUrl.Substring(at + 1));
-                            Scope.Trace(TracingScope.LogLevel.Info, 101, string.Format("Using a HTTP proxy with basic authentication. ProxyUrl={0}.", proxyMarked));
+                            string proxyMasked = string.Format("{0}***@{1}", proxyUrl.Substring(0, schemeSeparator + 2), proxyUrl.Substring(at + 1));
+                            Scope.Trace(TracingScope.LogLevel.Info, 101, string.Format("Using a HTTP proxy with basic authentication. ProxyUrl={0}.", proxyMasked));
                         }
                         else
                         {
@@ -2244,7 +2239,7 @@ namespace ValvaVio.Instrumentation
                 }
                 else
                 {
-                    if(-1 == retVal) {
+                    if(OBOE_ERROR == retVal) {
                         Scope.Trace(TracingScope.LogLevel.Debug, 113, $"OboeManaged.GetContext(): Failed to retrieve context. clr_oboe_composite_context_as_string() failed with return {retVal}.");
                     } else if (1==retVal) {
                         Scope.Trace(TracingScope.LogLevel.Debug, 113, $"OboeManaged.GetContext(): No context found.");

@@ -116,7 +116,7 @@ namespace ValvaVio.Instrumentation.Internal
                         var config = new SampleRateConfig
                         {
                             TracingMode = ParseEnum(Attribute(attributes, "tracingMode"), TracingModes.Enabled),
-                            SampleRate = ParseInt(Attribute(attributes, "sampleRate"), -1, 0, 1000000)
+                            SampleRate = ParseInt(Attribute(attributes, "sampleRate"), AbstractOboeManaged.OBOE_SETTINGS_UNSET, 0, 1000000)
                         };
                         sampleRateConfigs.Add(new KeyValuePair<Regex, SampleRateConfig>(new Regex(Attribute(attributes, "regex")), config));
                     }
@@ -207,7 +207,7 @@ namespace ValvaVio.Instrumentation.Internal
 
         /// <summary>
         /// The integer in the variable; the default when it is unset, not a number, or outside the
-        /// bounds (a bound of -1 is no bound).
+        /// bounds (an unset bound, -1, is no bound).
         /// </summary>
         public static int LoadEnvironmentVariableIntValue(TracingScope scope, string name, int defaultValue, int lowerBound, int upperBound)
         {
@@ -299,7 +299,7 @@ namespace ValvaVio.Instrumentation.Internal
             doPerformanceMeasurements = true;
             configTracingMode = rule.Tracing ? TracingModes.Enabled : TracingModes.Disabled;
             metricTimingConfig = rule.MetricsEnabled;
-            configSampleRate = rule.SampleRate != -1 ? rule.SampleRate : ConfigSampleRate;
+            configSampleRate = rule.SampleRate != AbstractOboeManaged.OBOE_SETTINGS_UNSET ? rule.SampleRate : ConfigSampleRate;
             return true;
         }
 
@@ -311,7 +311,7 @@ namespace ValvaVio.Instrumentation.Internal
                 ApplicationPool = Attribute(attributes, "applicationPool") ?? string.Empty,
                 Tracing = ParseBool(Attribute(attributes, "tracing"), true),
                 MetricsEnabled = ParseBool(Attribute(attributes, "metricsEnabled"), true),
-                SampleRate = ParseInt(Attribute(attributes, "sampleRate"), -1, 0, 1000000)
+                SampleRate = ParseInt(Attribute(attributes, "sampleRate"), AbstractOboeManaged.OBOE_SETTINGS_UNSET, 0, 1000000)
             };
             string regex = Attribute(attributes, "regex");
             if (!string.IsNullOrEmpty(regex))
@@ -356,11 +356,12 @@ namespace ValvaVio.Instrumentation.Internal
         }
 
         /// <summary>
-        /// A bound of -1 is no bound.
+        /// An unset bound (-1) is no bound.
         /// </summary>
         private static bool TryParseInt(string value, int lowerBound, int upperBound, out int result)
         {
-            return int.TryParse(value, out result) && (lowerBound == -1 || result >= lowerBound) && (upperBound == -1 || result <= upperBound);
+            return int.TryParse(value, out result) && (lowerBound == AbstractOboeManaged.OBOE_SETTINGS_UNSET || result >= lowerBound) &&
+                (upperBound == AbstractOboeManaged.OBOE_SETTINGS_UNSET || result <= upperBound);
         }
 
         private static T ParseEnum<T>(string value, T defaultValue) where T : struct
