@@ -82,8 +82,7 @@ namespace ValvaVio.Instrumentation
                 return false;
             }
 
-            XTraceContext newContext = new XTraceContext(xTraceId, edgeId);
-            OboeManagedContext.XTraceContext = newContext;
+            OboeManagedContext.XTraceContext = new XTraceContext(xTraceId, edgeId);
             return true;
         }
 

@@ -37,7 +37,7 @@ namespace ValvaVio.Instrumentation
 
         public string BaseLogFilePath
         {
-            get { return _baselogFilePath; }
+            get { return _baseLogFilePath; }
         }
 
         private static LogLevel _tracingLevel = LogLevel.Info;
@@ -48,7 +48,7 @@ namespace ValvaVio.Instrumentation
         private const string LOG_FILE_PREFIX = "DotNetAgentLog_";
         private const string LOG_FILE_DIRECTORY = "ValvaVio";
         private const string LOG_FILE_EXTENSION = ".log";
-        private static string _baselogFilePath;
+        private static string _baseLogFilePath;
         private static ILogger _logger;
         private static LogRetentionPurger _purger;
         const string TRACE_SOURCE_NAME = "Solsarix.ValvaVio";
@@ -164,11 +164,11 @@ namespace ValvaVio.Instrumentation
                 }
                 // The base path has no extension. The file sink gets the path plus ".log", and the
                 // purger gets the folder and base name separately.
-                _baselogFilePath = System.IO.Path.Combine(logFilePath, entryAssemblyName);
+                _baseLogFilePath = System.IO.Path.Combine(logFilePath, entryAssemblyName);
 
                 // Both the size limit and the retention days come from config, or from the
                 // defaults of 10,000,000 bytes and 45 days.
-                factory.AddFile(_baselogFilePath + LOG_FILE_EXTENSION, level, null, false, _logFileMaximumSizeBytes, _logRetentionDays);
+                factory.AddFile(_baseLogFilePath + LOG_FILE_EXTENSION, level, null, false, _logFileMaximumSizeBytes, _logRetentionDays);
                 _logger = factory.CreateLogger("DotNetAgent");
 
                 // This is the first line written on every start, so the effective level is always
@@ -212,13 +212,12 @@ namespace ValvaVio.Instrumentation
         /// </summary>
         private static void LoadLogSettings()
         {
-            var configuration = (Configuration)null;
             var oboeAgentConfig = OboeInit.ValvaVioConfig;
 
             var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = oboeAgentConfig};
-            configuration = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 
-            if (configuration == (Configuration)null)
+            if (configuration == null)
             {
                 throw new LogSettingsException(string.Format("TracingScope: Cannot find agent.config file: {0}. Defaulting to {1}.", oboeAgentConfig, _tracingLevel.ToString()));
             }
@@ -232,7 +231,7 @@ namespace ValvaVio.Instrumentation
                 {
                     throw new LogSettingsException(string.Format("TracingScope: Unable to parsed LogLevel in agent.config: {0}. Defaulting to {1}.", logLevel, _tracingLevel.ToString()));
                 }
-                _tracingLevel = (TracingScope.LogLevel)Enum.Parse(typeof(TracingScope.LogLevel), logLevel, true);
+                _tracingLevel = parsedLevel;
             }
 
             // load other settings for logging;
@@ -249,10 +248,8 @@ namespace ValvaVio.Instrumentation
         /// <returns>input ("LOG_FILE_PREFIX" + processName)</returns>
         private static string GetLogFileName()
         {
-            string entryAssemblyName = string.Empty;
-
             // Under ASP.NET there is no entry assembly: the process name stands in for it.
-            entryAssemblyName = Assembly.GetEntryAssembly()?.GetName().Name ?? Process.GetCurrentProcess().ProcessName;
+            string entryAssemblyName = Assembly.GetEntryAssembly()?.GetName().Name ?? Process.GetCurrentProcess().ProcessName;
             string invalidFilename = new string(System.IO.Path.GetInvalidFileNameChars())
                 + new string(System.IO.Path.GetInvalidPathChars());
             for (int i = 0; i < invalidFilename.Length; i++)
@@ -641,13 +638,13 @@ namespace ValvaVio.Instrumentation
         /// <summary>
         /// This will combine the various codes to get a unique ID for logged events.
         /// </summary>
-        /// <param name="severtiy">Logging severity which provides a leading number to the event</param>
+        /// <param name="severity">Logging severity which provides a leading number to the event</param>
         /// <param name="scopeTypeId"><see cref="TracingScope"/> Event ID</param>
-        private static int FormatEventId(LogLevel severtiy, int scopeTypeId, int eventId)
+        private static int FormatEventId(LogLevel severity, int scopeTypeId, int eventId)
         {
             try
             {
-                switch (severtiy)
+                switch (severity)
                 {
                     case LogLevel.Fatal:
                         return eventId + scopeTypeId + 9000000;
