@@ -63,7 +63,7 @@ namespace ValvaVio.Instrumentation.Internal
         public static bool TraceThisRequest(TracingScope scope, bool destroyContext, string serviceName, string xtraceId, string aotraceId,
            string url, string filePath, string transactionName, string xtraceOptionsHeader, string xtraceOptionsSignatureHeader,
            out int layerSampleSource, out int layerSampleRate, out bool isMetricEnabled, out String outXTraceId, out Guid outAoTraceId,
-           ref ValvaVio.Instrumentation.Helpers.XTraceOptionsResponse xtraceOptionsResponse)
+           ref XTraceOptionsResponse xtraceOptionsResponse)
         {
             // These out values are set before the no-op check, so callers always get them even
             // when the method returns false early.
@@ -79,7 +79,7 @@ namespace ValvaVio.Instrumentation.Internal
             }
 
             // Extract X-Trace-Options and X-Trace-Options-Signature
-            ValvaVio.Instrumentation.Helpers.XTraceOptions xtraceOptions = null;
+            XTraceOptions xtraceOptions = null;
             // When no option header and no signature header arrive, xtraceOptions stays null and
             // the response passed in is left as it was. When either header is present, a new
             // response object replaces the caller's.
@@ -187,8 +187,8 @@ namespace ValvaVio.Instrumentation.Internal
         /// "auth=ok;trigger-trace=not-requested;ignored=foo,bar". The trailing ';' is trimmed at
         /// the end.
         /// </summary>
-        private static bool PrepareResponseHeader(ValvaVio.Instrumentation.Helpers.XTraceOptions xtraceOptions,
-            ValvaVio.Instrumentation.Helpers.XTraceOptionsResponse xtraceOptionsResponse, bool customSampleConfig)
+        private static bool PrepareResponseHeader(XTraceOptions xtraceOptions,
+            XTraceOptionsResponse xtraceOptionsResponse, bool customSampleConfig)
         {
             if (xtraceOptions == null || xtraceOptionsResponse == null)
             {
@@ -198,22 +198,21 @@ namespace ValvaVio.Instrumentation.Internal
             string members = string.Empty;
 
             bool xtraceSignatureProvided = !string.IsNullOrEmpty(xtraceOptions.Signature);
-            bool authFailed = false;
+            bool authOk = false;
 
             // Sig provided? Check for error conditions or continue
             if (xtraceSignatureProvided && !string.IsNullOrEmpty(xtraceOptionsResponse.AuthMessage))
             {
                 members = string.Format("auth={0};", xtraceOptionsResponse.AuthMessage);
-                // A positive AuthStatus ends the header at the auth member alone. Status 0 is
-                // treated as a failed auth.
+                // A positive AuthStatus, a failed auth, ends the header at the auth member alone.
                 if (xtraceOptionsResponse.AuthStatus > 0)
                 {
                     xtraceOptionsResponse.ResponseHeader = members.TrimEnd(';');
                     return true;
                 }
-                else if (xtraceOptionsResponse.AuthStatus == 0)
+                else if (xtraceOptionsResponse.AuthStatus == AbstractOboeManaged.OBOE_TRACING_DECISIONS_AUTH_OK)
                 {
-                    authFailed = true;
+                    authOk = true;
                 }
             }
 
@@ -247,8 +246,9 @@ namespace ValvaVio.Instrumentation.Internal
                     }
                     else if (!string.IsNullOrEmpty(xtraceOptionsResponse.StatusMessage))
                     {
-                        // With a valid signature, the status is only echoed when AuthStatus is -2.
-                        if (!xtraceSignatureProvided || authFailed || xtraceOptionsResponse.AuthStatus == -2)
+                        // With a signature, the status is only echoed when it was checked and ok, or
+                        // not checked.
+                        if (!xtraceSignatureProvided || authOk || xtraceOptionsResponse.AuthStatus == AbstractOboeManaged.OBOE_TRACING_DECISIONS_AUTH_NOT_CHECKED)
                         {
                             members += string.Format("{0}={1};", TT_OPTION_TRIGGER_TRACE, xtraceOptionsResponse.StatusMessage);
                         }
@@ -256,9 +256,8 @@ namespace ValvaVio.Instrumentation.Internal
                 }
             }
 
-            // Ignored keys and flags are only listed when there is no signature or auth failed. A
-            // verified signed request never gets the list.
-            if (!xtraceSignatureProvided || authFailed)
+            // Ignored keys and flags are only listed when there is no signature or its auth is ok.
+            if (!xtraceSignatureProvided || authOk)
             {
                 if (xtraceOptions.IgnoredOptions.Count > 0 || xtraceOptions.IgnoredFlags.Count > 0)
                 {
@@ -288,8 +287,8 @@ namespace ValvaVio.Instrumentation.Internal
         /// entries. Returns false only when both headers are empty.
         /// </summary>
         private static bool ExtractTraceOptions(TracingScope scope, string xtraceOptionsHeader,
-            string xtraceOptionsSignatureHeader, out ValvaVio.Instrumentation.Helpers.XTraceOptions xtraceOptions,
-            ref ValvaVio.Instrumentation.Helpers.XTraceOptionsResponse xtraceOptionsResponse)
+            string xtraceOptionsSignatureHeader, out XTraceOptions xtraceOptions,
+            ref XTraceOptionsResponse xtraceOptionsResponse)
         {
             if (string.IsNullOrEmpty(xtraceOptionsHeader) && string.IsNullOrEmpty(xtraceOptionsSignatureHeader))
             {
@@ -297,8 +296,8 @@ namespace ValvaVio.Instrumentation.Internal
                 return false;
             }
 
-            xtraceOptionsResponse = new ValvaVio.Instrumentation.Helpers.XTraceOptionsResponse();
-            xtraceOptions = new ValvaVio.Instrumentation.Helpers.XTraceOptions();
+            xtraceOptionsResponse = new XTraceOptionsResponse();
+            xtraceOptions = new XTraceOptions();
 
             if (!string.IsNullOrEmpty(xtraceOptionsSignatureHeader))
             {
@@ -403,13 +402,11 @@ namespace ValvaVio.Instrumentation.Internal
                 }
             }
 
+            long timestamp;
+            // A non-numeric ts value leaves Timestamp untouched without any log entry.
+            if (xtraceOptions.ParsedOptions.ContainsKey(TT_OPTION_TIMESTAMP) && Int64.TryParse(xtraceOptions.ParsedOptions[TT_OPTION_TIMESTAMP], out timestamp))
             {
-                long timestamp;
-                // A non-numeric ts value leaves Timestamp untouched without any log entry.
-                if (xtraceOptions.ParsedOptions.ContainsKey(TT_OPTION_TIMESTAMP) && Int64.TryParse(xtraceOptions.ParsedOptions[TT_OPTION_TIMESTAMP], out timestamp))
-                {
-                    xtraceOptions.Timestamp = timestamp;
-                }
+                xtraceOptions.Timestamp = timestamp;
             }
 
             // Known flags are kept lowercase, so a flag like "Trigger-Trace" sets Trigger too.
@@ -481,7 +478,7 @@ namespace ValvaVio.Instrumentation.Internal
         /// Appends TriggeredTrace, PDKeys and custom keys to kvps. Any exception is logged and
         /// swallowed, so the event is still sent with whatever pairs were already added.
         /// </summary>
-        public static void UpdateEventWithTriggerTraceData(TracingScope scope, ValvaVio.Instrumentation.Helpers.XTraceOptionsResponse xtraceOptionsResponse, List<string> kvps)
+        public static void UpdateEventWithTriggerTraceData(TracingScope scope, XTraceOptionsResponse xtraceOptionsResponse, List<string> kvps)
         {
             scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Invoked.");
 
