@@ -294,7 +294,7 @@ namespace ValvaVio.Instrumentation
             {
                 // Takes 16 characters starting at index 42. A non-empty id shorter than 58
                 // characters makes Substring throw ArgumentOutOfRangeException.
-                var edge = traceId.Substring(42, 16).ToString();
+                var edge = traceId.Substring(42, 16);
                 this.AddInfo("Edge", edge);
             }
         }

@@ -28,25 +28,25 @@ namespace ValvaVio.Instrumentation
 
         public static TraceContext GetCurrent()
         {
-            var backupList = TraceBase.GetCurrentTraceContext();
+            var current = TraceBase.GetCurrentTraceContext();
             // Expects at least the entries [traceId, edgeId], with an optional third entry for
             // aoTraceId.
-            if (backupList == null || backupList.Count < 2)
+            if (current == null || current.Count < 2)
             {
                 return null;
             }
 
-            var traceId = backupList[0];
-            var edgeId = backupList[1];
+            var traceId = current[0];
+            var edgeId = current[1];
             if (string.IsNullOrEmpty(traceId) || string.IsNullOrEmpty(edgeId))
             {
                 return null;
             }
             
             var aoTraceId = Guid.Empty;
-            if (backupList.Count > 2)
+            if (current.Count > 2)
             {
-                var aoTraceIdStr = backupList[2];
+                var aoTraceIdStr = current[2];
                 if (!string.IsNullOrEmpty(aoTraceIdStr))
                 {
                     try

@@ -106,7 +106,7 @@ namespace ValvaVio.Instrumentation
         {
             try
             {
-                string xTraceHeader = (string)context.Request.Headers[X_TRACE_ID];
+                string xTraceHeader = context.Request.Headers[X_TRACE_ID];
 
                 var data = new Dictionary<string, object>
                 {
@@ -256,10 +256,10 @@ namespace ValvaVio.Instrumentation
                 const string XForwardedProto = "X-Forwarded-Proto";
                 const string XForwardedPort = "X-Forwarded-Port";
 
-                string xForwardedFor = (string)request.Headers[XForwardedFor];
-                string xForwardedHost = (string)request.Headers[XForwardedHost];
-                string xForwardedProto = (string)request.Headers[XForwardedProto];
-                string xForwardedPort = (string)request.Headers[XForwardedPort];
+                string xForwardedFor = request.Headers[XForwardedFor];
+                string xForwardedHost = request.Headers[XForwardedHost];
+                string xForwardedProto = request.Headers[XForwardedProto];
+                string xForwardedPort = request.Headers[XForwardedPort];
 
                 kvs.Add("HTTP-Host", hostName);
                 kvs.Add("URL", url);

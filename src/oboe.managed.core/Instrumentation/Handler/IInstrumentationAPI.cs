@@ -19,7 +19,7 @@ namespace ValvaVio.Instrumentation.Handler
         bool StartTrace(string layerName, IDictionary<String, object> data, bool backtrace);
         /// <summary>
         /// The proxy maps each of these methods to a public method on the real handler that has the
-        /// same name and number of parameters, so every member needs such a counterpart.
+        /// same name and parameter types, so every member needs such a counterpart.
         /// </summary>
         bool ContinueTrace(string xtraceId, string edgeId, string layerName, IDictionary<string, object> data, bool backtrace);
         bool EndTrace(string layerName, IDictionary<string, object> data, bool backtrace);
@@ -44,7 +44,7 @@ namespace ValvaVio.Instrumentation.Handler
         String GetRootSpanExitId();
         bool GetIsTraced();
 
-        // HTTTP server support methods
+        // HTTP server support methods
         bool StartTrace(String layerName, String requestUrl, IDictionary<string, object> data, bool backtrace);
         bool ContinueTrace(String xtraceId, String edgeId, String layerName, String requestUrl, IDictionary<string, object> data, bool backtrace);
 

@@ -17,9 +17,9 @@ namespace ValvaVio.Instrumentation.Internals
                 {
                     // With throwOnError set to true, a missing type throws and leads to the
                     // fallback instead of returning null.
-                    var instrumentationApi = oboe.GetType("ValvaVio.Instrumentation.Implementation.Handler.RealHandler", true);
-                    var realHanderInstance = Activator.CreateInstance(instrumentationApi);
-                    var proxy = ProxyGenerator.CreateProxy<IInstrumentationAPI>(realHanderInstance);
+                    var realHandlerType = oboe.GetType("ValvaVio.Instrumentation.Implementation.Handler.RealHandler", true);
+                    var realHandlerInstance = Activator.CreateInstance(realHandlerType);
+                    var proxy = ProxyGenerator.CreateProxy<IInstrumentationAPI>(realHandlerInstance);
                     // CreateProxy returns null when some interface method has no match on the
                     // handler.
                     if (proxy != null)

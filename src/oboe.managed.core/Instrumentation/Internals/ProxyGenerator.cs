@@ -33,8 +33,7 @@ namespace ValvaVio.Instrumentation.Internals
             TypeBuilder typeBuilder = moduleBuilder.DefineType("ProxyObject_0");
             typeBuilder.AddInterfaceImplementation(ifaceType);  //proxy objects interface is just iface
 
-            Type objType = Type.GetType("System.Object");
-            ConstructorInfo objCtor = objType.GetConstructor(new Type[0]);
+            ConstructorInfo objCtor = typeof(object).GetConstructor(Type.EmptyTypes);
 
             FieldBuilder fieldBuilder = typeBuilder.DefineField("handler", implType, FieldAttributes.Private);
             ConstructorBuilder ctorBuilder = typeBuilder.DefineConstructor(
@@ -51,19 +50,18 @@ namespace ValvaVio.Instrumentation.Internals
             ctorIL.Emit(OpCodes.Ret);
 
             //does the interface have any methods to emit?
-            foreach (MethodInfo methInfo in ifaceType.GetMethods())
+            foreach (MethodInfo interfaceMethod in ifaceType.GetMethods())
             {
-                MethodInfo foundMethod = FindMethod(implType, methInfo); //get the matching method from the implementation
+                MethodInfo foundMethod = FindMethod(implType, interfaceMethod); //get the matching method from the implementation
                 // A single unmatched method abandons the whole proxy and returns null.
                 if (foundMethod == null) return default(TInterface);
 
-                ParameterInfo[] parameters = methInfo.GetParameters();  //from ifaceType methodInfo
-                ParameterInfo[] handlerParameters = foundMethod.GetParameters(); //from handler Type's methodInfo
+                ParameterInfo[] parameters = interfaceMethod.GetParameters();  //from ifaceType methodInfo
 
                 //interface stuff
                 MethodAttributes methodAttrs = MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual;
                 CallingConventions callConventions = CallingConventions.HasThis;
-                MethodBuilder methodBuilder = typeBuilder.DefineMethod(methInfo.Name, methodAttrs, callConventions, methInfo.ReturnType, GetParameterTypes(parameters));
+                MethodBuilder methodBuilder = typeBuilder.DefineMethod(interfaceMethod.Name, methodAttrs, callConventions, interfaceMethod.ReturnType, GetParameterTypes(parameters));
 
                 ILGenerator methodIL = methodBuilder.GetILGenerator();
                 methodIL.Emit(OpCodes.Ldarg_0);
@@ -100,23 +98,23 @@ namespace ValvaVio.Instrumentation.Internals
         private static MethodInfo FindMethod(Type typeToSearch, MethodInfo interfaceMethod)
         {
             MethodInfo[] handlerMethods = typeToSearch.GetMethods();
-            foreach (MethodInfo myMethodInfo in handlerMethods)
+            foreach (MethodInfo handlerMethod in handlerMethods)
             {
-                if (myMethodInfo.IsPublic && (myMethodInfo.Name == interfaceMethod.Name))
+                if (handlerMethod.IsPublic && (handlerMethod.Name == interfaceMethod.Name))
                 {
-                    ParameterInfo[] myParams = myMethodInfo.GetParameters();
+                    ParameterInfo[] handlerParams = handlerMethod.GetParameters();
                     ParameterInfo[] interfaceParams = interfaceMethod.GetParameters();
 
-                    if (myParams.Length == interfaceParams.Length)
+                    if (handlerParams.Length == interfaceParams.Length)
                     {
                         bool sameTypes = true;
-                        for (int i = 0; i < myParams.Length; ++i)
+                        for (int i = 0; i < handlerParams.Length; ++i)
                         {
-                            if (!myParams[i].ParameterType.Equals(interfaceParams[i].ParameterType)) { sameTypes = false; break; }
+                            if (!handlerParams[i].ParameterType.Equals(interfaceParams[i].ParameterType)) { sameTypes = false; break; }
                         }
                         // The first public method with the same name and the same parameter types
                         // is returned.
-                        if (sameTypes) return myMethodInfo;
+                        if (sameTypes) return handlerMethod;
                     }
                 }
             }

@@ -32,7 +32,7 @@ namespace ValvaVio.Instrumentation.Internals
         /// <summary>
         /// The two Version arguments are accepted but not used here.
         /// </summary>
-        protected static void LoadHandler(Version apiVersion, Version minObeVersion, Assembly oboe)
+        protected static void LoadHandler(Version apiVersion, Version minOboeVersion, Assembly oboe)
         {
             handler = HandlerFactory.CreateHandler(oboe);
         }

@@ -78,13 +78,13 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
         /// <returns>true - decision result in tracing; false - decision result in no tracing</returns>
         private Boolean ShouldTrace(string xtraceId, string url, string transactionName, out int layerSampleSource, out int layerSampleRate, out Boolean isMetricEnabled, out string outxTraceId)
         {
-            // The idempotency key and options response are required outputs of the decision call
-            // but are unused here.
-            Guid idempotencyKey;
+            // The AoTraceId and options response are required outputs of the decision call but are
+            // unused here.
+            Guid aoTraceId;
             XTraceOptionsResponse xTraceOptionsResponse = null;
 
             if (!TraceDecisions.TraceThisRequest(Scope, false, string.Empty, xtraceId, string.Empty, url, string.Empty, transactionName, string.Empty, string.Empty,
-                                                    out layerSampleSource, out layerSampleRate, out isMetricEnabled, out outxTraceId, out idempotencyKey,
+                                                    out layerSampleSource, out layerSampleRate, out isMetricEnabled, out outxTraceId, out aoTraceId,
                                                     ref xTraceOptionsResponse))
             {
                 Scope.Trace(TracingScope.LogLevel.Info, 30, "ValvaVio.Trace.ShouldTrace(): Not tracing this request.");
@@ -331,7 +331,7 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
         ///<inheritdoc/>
         public Boolean SetXtraceContext(String traceId, String edgeId)
         {
-            // An empty GUID is passed as the idempotency key when the caller has none.
+            // An empty GUID is passed as the AoTraceId when the caller has none.
             return SetXtraceContext(traceId, edgeId, Guid.Empty);
         }
         #region misc
