@@ -28,7 +28,7 @@ namespace ValvaVio.Instrumentation
          {
             // Expects an id of at least 58 characters: characters 42 to 57 form the edge. A
             // shorter non-empty id throws ArgumentOutOfRangeException.
-            string edgeId = traceId.Substring(42, 16).ToString();
+            string edgeId = traceId.Substring(42, 16);
             AddInfo("Edge", edgeId);
          }
       }

@@ -1,3 +1,4 @@
+using ValvaVio.Instrumentation.Handler;
 using ValvaVio.Instrumentation.Internals;
 using System;
 using System.Collections.Generic;
@@ -21,16 +22,14 @@ namespace ValvaVio.Instrumentation
       /// </summary>
       static Trace()
       {
-         if (ValvaVio.Instrumentation.Handler.TraceManager.NoOperationMode)
+         if (TraceManager.NoOperationMode)
             return;
 
          // only actually load the handler if the API is active
-         {
-            var apiVersion = new Version(CUSTOM_API_VERSION);
-            var minObeVersion = new Version(MIN_OBOE_VERSION);
-            var oboe = ValvaVio.Instrumentation.Handler.TraceManager.GetOboeManagedAssembly();
-            LoadHandler(apiVersion, minObeVersion, oboe);
-         }
+         var apiVersion = new Version(CUSTOM_API_VERSION);
+         var minOboeVersion = new Version(MIN_OBOE_VERSION);
+         var oboe = TraceManager.GetOboeManagedAssembly();
+         LoadHandler(apiVersion, minOboeVersion, oboe);
       }
 
       /// <summary>

@@ -30,8 +30,7 @@ namespace ValvaVio.Instrumentation
             // one.
             if (setupMethod == null)
                return app;
-            var parms = new object[] { app };
-            setupMethod?.Invoke(null, parms);
+            setupMethod.Invoke(null, new object[] { app });
             return app;
          }
          // ignore middleware errors

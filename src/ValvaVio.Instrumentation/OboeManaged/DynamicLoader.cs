@@ -41,10 +41,10 @@ namespace ValvaVio.OboeManaged
             Assembly oboe = Assembly.Load(DynamicLoader.OBOE_MANAGED_ASSEMBLY);
             if (oboe != null)
             {
-               MethodInfo mi = oboe.GetType("ValvaVio.Instrumentation.Internal.OboeInit")?.GetRuntimeMethod("Initialize", new Type[0]);
-               if (mi == null)
+               MethodInfo initialize = oboe.GetType("ValvaVio.Instrumentation.Internal.OboeInit")?.GetRuntimeMethod("Initialize", new Type[0]);
+               if (initialize == null)
                   return;
-               mi.Invoke(null, null);
+               initialize.Invoke(null, null);
             }
          }
          catch (Exception ex)

@@ -29,17 +29,17 @@ namespace ValvaVio.Instrumentation.Handler
 
             Assembly oboe = Assembly.Load(DynamicLoader.OBOE_MANAGED_ASSEMBLY);
             var helper = oboe.GetType("ValvaVio.Instrumentation.ExternalHelper", false);
-            MethodInfo mi = helper?.GetRuntimeMethod("CheckProfilerEnvironmentVariables", new Type[0]);
+            MethodInfo checkProfilerMethod = helper?.GetRuntimeMethod("CheckProfilerEnvironmentVariables", new Type[0]);
             // If the method is missing, the null result makes the cast throw, and the catch below
             // turns on no-operation mode.
-            if ((bool)(mi?.Invoke(null, null)))
+            if ((bool)(checkProfilerMethod?.Invoke(null, null)))
             {
                _noOperationMode = true;
                return;
             }
-            MethodInfo mi2 = helper?.GetRuntimeMethod("InitDotNetApi", new Type[0]);
+            MethodInfo initMethod = helper?.GetRuntimeMethod("InitDotNetApi", new Type[0]);
             // The API is active only when the core reports success from InitDotNetApi.
-            _noOperationMode = !((bool)(mi2?.Invoke(null, null)));
+            _noOperationMode = !((bool)(initMethod?.Invoke(null, null)));
          }
          catch (Exception)
          {

@@ -89,13 +89,12 @@ namespace ValvaVio.Instrumentation.Internals
          AssemblyName assemblyName = new AssemblyName("ValvaVioDynamicProxyAssembly");
          // A new dynamic assembly is defined on every call; this is called once per handler load.
          AssemblyBuilder assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
-         ModuleBuilder moduleBuilder = null;
-         moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name);
+         ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name);
          TypeBuilder typeBuilder = moduleBuilder.DefineType("ProxyObject_0");
          typeBuilder.AddInterfaceImplementation(interfaceType);
 
          // Create constructor
-         var superConstructor = Type.GetType("System.Object").GetConstructor(Type.EmptyTypes);
+         var superConstructor = typeof(object).GetConstructor(Type.EmptyTypes);
          // The proxy keeps the concrete instance and forwards calls to it directly.
          FieldBuilder fieldBuilder = typeBuilder.DefineField("handler", implementationType, FieldAttributes.Private);
          ConstructorBuilder constructorBuilder = typeBuilder.DefineConstructor(
@@ -148,10 +147,8 @@ namespace ValvaVio.Instrumentation.Internals
             methodIlGenerator.Emit(OpCodes.Ret);
          }
 
-         TypeInfo proxyObjectTypeInfo = typeBuilder.CreateTypeInfo();
-         Type proxyObjectType = proxyObjectTypeInfo; // Implicit cast
-         object proxyObject = Activator.CreateInstance(proxyObjectType, implementation);
-         return (TInterface)proxyObject;
+         Type proxyObjectType = typeBuilder.CreateTypeInfo();
+         return (TInterface)Activator.CreateInstance(proxyObjectType, implementation);
       }
 
       private static Type[] GetParameterTypes(ParameterInfo[] parameters)

@@ -23,15 +23,15 @@ namespace ValvaVio.Instrumentation.Internals
          if (handler == null)
          {
              var apiVersion = new Version(CUSTOM_API_VERSION);
-             var minObeVersion = new Version(MIN_OBOE_VERSION);
-             LoadHandler(apiVersion, minObeVersion, null);
+             var minOboeVersion = new Version(MIN_OBOE_VERSION);
+             LoadHandler(apiVersion, minOboeVersion, null);
          }
       }
 
       /// <summary>
       /// The version arguments are accepted but not used.
       /// </summary>
-      protected static void LoadHandler(Version apiVersion, Version minObeVersion, Assembly oboe)
+      protected static void LoadHandler(Version apiVersion, Version minOboeVersion, Assembly oboe)
       {
          handler = HandlerFactory.CreateHandler(oboe);
       }
