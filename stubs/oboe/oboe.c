@@ -1,10 +1,10 @@
 /*
  * Stand-in for the native tracing library "oboe_4_0_0" and its hosted collector.
  *
- * The managed core (002_ValvaVio/src/Instrumentation/AbstractOboeManaged.cs) calls the native
- * library through DllImport; neither that library nor the collector it reports to can be had
- * here. This file builds liboboe_4_0_0.so with the clr_oboe_* functions that the agent's jobs
- * reach, with the signatures of those DllImports. It does the work for real, small:
+ * The managed core (src/oboe.managed.core/Instrumentation/AbstractOboeManaged.cs) calls the
+ * native library through DllImport; neither that library nor the collector it reports to can be
+ * had here. This file builds liboboe_4_0_0.so with the clr_oboe_* functions that the agent
+ * calls, with the signatures of those DllImports. It does the work for real, small:
  *
  * - an X-Trace id is "2B" + 40 hex task id + 16 hex op id + 2 hex flags ("01" sampled, "00" not);
  *   new ids are random;

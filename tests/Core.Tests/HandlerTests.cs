@@ -8,7 +8,7 @@ using static ValvaVio.Tests.Collector;
 namespace Core.Tests
 {
     /// <summary>
-    /// The jobs of the handler that HandlerFactory gives once the agent runs.
+    /// The handler that HandlerFactory gives once the agent runs.
     /// </summary>
     public class HandlerTests
     {

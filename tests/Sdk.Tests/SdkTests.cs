@@ -6,7 +6,7 @@ using static ValvaVio.Tests.Collector;
 namespace Sdk.Tests
 {
     /// <summary>
-    /// The SDK's jobs, through its public API, with the core that it loads from the home folder.
+    /// The SDK through its public API, with the core that it loads from the home folder.
     /// </summary>
     public class SdkTests
     {
