@@ -29,7 +29,7 @@ namespace ValvaVio.Agent
             }
             catch (Exception ex)
             {
-                scope.TraceFormat(TracingScope.LogLevel.Error, 164, "HttpInstrumentationModule.OnPreRequestHandlerExecute(): exception {0} thrown", ex.Message);
+                scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PREREQUEST_HTTP_CONTEXT_ERROR, "HttpInstrumentationModule.OnPreRequestHandlerExecute(): exception {0} thrown", ex.Message);
             }
         }
     }

@@ -46,7 +46,7 @@ namespace ValvaVio.Agent
 
     public partial class HttpInstrumentationModule : IHttpModule
     {
-        private static readonly TracingScope scope = new TracingScope("ValvaVio.Agent.HttpInstrumentationModule", 80000);
+        private static readonly TracingScope scope = new TracingScope("ValvaVio.Agent.HttpInstrumentationModule", TracingScope.EVENT_ID_TYPE_HTTP_INSTRUMENTATION_MODULE);
 
         public string ModuleName
         {
@@ -79,7 +79,7 @@ namespace ValvaVio.Agent
         {
             try
             {
-                scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpInstrumentationModule.Init(): Invoked.");
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "HttpInstrumentationModule.Init(): Invoked.");
 
                 // This becomes necesary when Integrated Pipeline mode is configured
                 // at runtime in Application_Start (because HttpRuntime.UsingIntegratedPipeline
@@ -93,7 +93,7 @@ namespace ValvaVio.Agent
 
                 if (HttpModuleHelper.IsProfilingEnabled(scope) == false)
                 {
-                    scope.Trace(TracingScope.LogLevel.Error, 10,
+                    scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROFILING_DISABLED,
                         "Profiling disabled; Not activating the HttpInstrumentationModule module.");
                     return;
                 }
@@ -113,7 +113,7 @@ namespace ValvaVio.Agent
                     // Force a reload of the settings.
                     OboeInit.ResetSettingsLoaded();
 
-                    scope.Trace(TracingScope.LogLevel.Debug, 20,
+                    scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE,
                         "HttpInstrumentationModule.Init() Application Pool is using Integrated Mode");
 
                     return;
@@ -132,9 +132,9 @@ namespace ValvaVio.Agent
             }
             catch (Exception e)
             {
-                scope.Trace(TracingScope.LogLevel.Error, 102, String.Format(
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT_ERROR, String.Format(
                     "HttpInstrumentationModule.Init(): Unexpected exception occurred {0}", e.Message));
-                scope.Trace(TracingScope.LogLevel.Info, 22, e.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
         }
 
@@ -148,7 +148,7 @@ namespace ValvaVio.Agent
             {
                 // The hash code only pairs Begin and End log lines for the same context; it is not
                 // a unique request id.
-                scope.TraceFormat(TracingScope.LogLevel.Debug, 21, "Begin:{0}", (HttpContext.Current != null) ? HttpContext.Current.GetHashCode().ToString() : "HttpContext.Current=NULL;");
+                scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG, "Begin:{0}", (HttpContext.Current != null) ? HttpContext.Current.GetHashCode().ToString() : "HttpContext.Current=NULL;");
 
                 //Just to be safe
                 if (HttpContext.Current == null)
@@ -161,9 +161,9 @@ namespace ValvaVio.Agent
             }
             catch (Exception ex)
             {
-                scope.Trace(TracingScope.LogLevel.Error, 30, String.Format("HttpInstrumentationModule.OnBeginRequest(): exception {0} thrown", ex.Message));
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, String.Format("HttpInstrumentationModule.OnBeginRequest(): exception {0} thrown", ex.Message));
                 // May be too much to log in release, but helps visibility for now
-                scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
 
@@ -177,7 +177,7 @@ namespace ValvaVio.Agent
                     return;
                 }
 
-                scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OnEndRequest {0}", HttpContext.Current.GetHashCode());
+                scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "OnEndRequest {0}", HttpContext.Current.GetHashCode());
 
                 // No exception is passed here; errors reach the helper separately through
                 // application_Error.
@@ -185,9 +185,9 @@ namespace ValvaVio.Agent
             }
             catch (Exception ex)
             {
-                scope.TraceFormat(TracingScope.LogLevel.Error, 30, "HttpInstrumentationModule.OnEndRequest(): exception {0} thrown", ex.Message);
+                scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, "HttpInstrumentationModule.OnEndRequest(): exception {0} thrown", ex.Message);
                 // May be too much to log in release, but helps visibility for now
-                scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
 
@@ -215,9 +215,9 @@ namespace ValvaVio.Agent
             }
             catch (Exception ex)
             {
-                scope.TraceFormat(TracingScope.LogLevel.Warning, 231, "HttpApplicationInstrumenter.OnError: Failed while attempting to initialize non-critical tasks. {0}", ex.Message);
+                scope.TraceFormat(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_PROLOGUE_ERROR, "HttpApplicationInstrumenter.OnError: Failed while attempting to initialize non-critical tasks. {0}", ex.Message);
                 // May be too much to log in release, but helps visibility for now
-                scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
     }

@@ -33,7 +33,7 @@ namespace ValvaVio.Agent
         public static bool IsProfilingEnabled(TracingScope scope)
         {
             bool enabled = OboeInit.ProfilingEnabled;
-            scope.TraceFormat(TracingScope.LogLevel.Debug, 303, "HttpModuleHelper.IsProfilingEnabled(): {0}", enabled);
+            scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_COR_PROFILING_ENABLED_REGISTRY_ERROR, "HttpModuleHelper.IsProfilingEnabled(): {0}", enabled);
             return enabled;
         }
 
@@ -127,7 +127,7 @@ namespace ValvaVio.Agent
                 AbstractOboeManaged.Instance.EndTrace(LAYER_NAME, kvs, true);
             }
             AbstractOboeManaged.Instance.DestroyContext();
-            scope.TraceFormat(TracingScope.LogLevel.Trace, 253, "HttpModuleHelper.EndRequest(): {0} {1}", status, transactionName);
+            scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_END_EPILOGUE, "HttpModuleHelper.EndRequest(): {0} {1}", status, transactionName);
         }
 
         /// <summary>

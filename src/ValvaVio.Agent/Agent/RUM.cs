@@ -11,7 +11,7 @@ namespace ValvaVio.Agent
 {
     public class RUM
     {
-        static TracingScope scope = new TracingScope("RUM", 90000);
+        static TracingScope scope = new TracingScope("RUM", TracingScope.EVENT_ID_TYPE_RUM);
         private static string rumId = null;
         private static bool rumInitialized = false;
         private static object lockObject = new object();
@@ -42,7 +42,7 @@ namespace ValvaVio.Agent
             }
             catch (Exception e)
             {
-                scope.Trace(TracingScope.LogLevel.Error, 306, String.Format("Failed to encode ClientID={0}. Error message={1}", clientId, e.Message));
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_CLIENT_ID_INVALID, String.Format("Failed to encode ClientID={0}. Error message={1}", clientId, e.Message));
                 return string.Empty;
             }
         }
@@ -51,7 +51,7 @@ namespace ValvaVio.Agent
             string apmHomeDir = Environment.GetEnvironmentVariable("VALVAVIO_HOME_APM_DOTNET");
             if (string.IsNullOrEmpty(apmHomeDir))
             {
-                scope.Trace(TracingScope.LogLevel.Error, 314, "VALVAVIO_HOME_APM_DOTNET environment variable is missing. RUM is disabled.");
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_SOLSARIX_HOME_REQUIRED, "VALVAVIO_HOME_APM_DOTNET environment variable is missing. RUM is disabled.");
                 return System.String.Empty;
             }
             
@@ -80,7 +80,7 @@ namespace ValvaVio.Agent
             }
             catch (IOException e)
             {
-                scope.Trace(TracingScope.LogLevel.Error, 315, String.Format("No access key found in {0} or Agent configuration, RUM is disabled. {1}", tracelyzerConfigPath, e.Message));
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_ACCESS_KEY_REQUIRED, String.Format("No access key found in {0} or Agent configuration, RUM is disabled. {1}", tracelyzerConfigPath, e.Message));
             }
             return System.String.Empty;
         }

@@ -40,7 +40,7 @@ namespace ValvaVio.Instrumentation
         /// <summary>
         /// Tracing scope.
         /// </summary>
-        private static TracingScope _scope = new TracingScope("ValvaVio.Instrumentation.OboeManaged", 100000);
+        private static TracingScope _scope = new TracingScope("ValvaVio.Instrumentation.OboeManaged", TracingScope.EVENT_ID_TYPE_OBOE_MANAGED);
 
         /// <summary>
         /// The oboe_init() was called successfully.
@@ -692,7 +692,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool StartTrace(string layer, List<string> parameters, string continueTraceId = "", string continueEdgeId = "")
         {
-            Scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "< StartTrace({0})", layer);
+            Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "< StartTrace({0})", layer);
 
             bool createContextCall = true;
             string traceId;
@@ -722,13 +722,13 @@ namespace ValvaVio.Instrumentation
                 // SendEnterEvent does not overwrite this new context from the managed side.
                 if (CreateAndSetUnmanagedContext(layer, out xtraceid) == false)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Error, 106, "OboeManaged.Instance.CreateContext() has failed.");
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_START_TRACE_ERROR, "OboeManaged.Instance.CreateContext() has failed.");
                     return false;
                 }
 
                 if (string.IsNullOrEmpty(xtraceid) == false)
                 {
-                    Scope.TraceFormat(TracingScope.LogLevel.Debug, 20, "OboeManaged.Instance.StartTrace context xtraceid: {0}.", xtraceid);
+                    Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.Instance.StartTrace context xtraceid: {0}.", xtraceid);
                 }
             }
 
@@ -738,14 +738,14 @@ namespace ValvaVio.Instrumentation
             if (Enter(layer, parameters, startTraceEnter: createContextCall) == false)
             {
                 // Log the error, and exit the tracing logic.
-                Scope.Trace(TracingScope.LogLevel.Error, 106, "clr_oboe_enter() returned error ({0})");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_START_TRACE_ERROR, "clr_oboe_enter() returned error ({0})");
                 return false;
             }
 
             // After entry span event is created, get back the unmanaged context
             if (GetUnmanagedContext(out traceId, out edgeId) == false)
             {
-                Scope.Trace(TracingScope.LogLevel.Warning, 20, "OboeManaged.Instance.StartTrace unable to get unmanaged context after creating enter event");
+                Scope.Trace(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.Instance.StartTrace unable to get unmanaged context after creating enter event");
                 return false;
             }
 
@@ -776,7 +776,7 @@ namespace ValvaVio.Instrumentation
                     // Force a new trace id to be used by Exit event.
                     if (GenerateEventId(traceId, out eventId) == false)
                     {
-                        Scope.Trace(TracingScope.LogLevel.Error, 20, "OboeManaged.Instance.StartTrace unable to generate the next event id.");
+                        Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.Instance.StartTrace unable to generate the next event id.");
                         return false;
                     }
 
@@ -790,7 +790,7 @@ namespace ValvaVio.Instrumentation
                 }
             }
 
-            Scope.TraceFormat(TracingScope.LogLevel.Debug, 20, "OboeManaged.Instance.StartTrace after enter context xtraceid: {0}. edgeid: {1}", traceId, edgeId);
+            Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.Instance.StartTrace after enter context xtraceid: {0}. edgeid: {1}", traceId, edgeId);
 
             XTraceContext context = new XTraceContext(traceId, edgeId);
 
@@ -848,7 +848,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool ReportHttpSpanMetric(ref string transactionName, string url, long duration, int statusCode, string method, bool error, string domain)
         {
-            Scope.Trace(TracingScope.LogLevel.Trace, 129, "OboeManaged.ReportHttpSpanMetric()");
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT, "OboeManaged.ReportHttpSpanMetric()");
 
             try
             {
@@ -893,8 +893,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 128, "OboeManaged.ReportHttpSpanMetric(): Failed. " + "{0};", ex.Message);
-                Scope.Trace(TracingScope.LogLevel.Error, 22, ex.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT_ERROR, "OboeManaged.ReportHttpSpanMetric(): Failed. " + "{0};", ex.Message);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -911,7 +911,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool ReportSpanMetric(ref string transactionName, long duration, string domain)
         {
-            Scope.Trace(TracingScope.LogLevel.Trace, 129, "OboeManaged.ReportSpanMetric()");
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT, "OboeManaged.ReportSpanMetric()");
 
             try
             {
@@ -944,8 +944,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 128, "OboeManaged.ReportSpanMetric(): Failed. " + "{0};", ex.Message);
-                Scope.Trace(TracingScope.LogLevel.Error, 22, ex.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT_ERROR, "OboeManaged.ReportSpanMetric(): Failed. " + "{0};", ex.Message);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -962,7 +962,7 @@ namespace ValvaVio.Instrumentation
             if(this.AoTraceId != null) {
                 if (TraceIdMap.TryFind((Guid)this.AoTraceId, "customtransaction", out customTransactionName))
                 {
-                    Scope.TraceFormat(TracingScope.LogLevel.Trace, 129, "OboeManaged.ReportMetric custom transaction name set {0}", customTransactionName);
+                    Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT, "OboeManaged.ReportMetric custom transaction name set {0}", customTransactionName);
                     return customTransactionName;
                 }
             }
@@ -981,7 +981,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool ReportCustomMetricSummary(string name, double value, int count = 1, bool hostTag = false, IDictionary<string, string> tags = null)
         {
-            Scope.Trace(TracingScope.LogLevel.Trace, 129, "OboeManaged.ReportCustomMetricSummary()");
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT, "OboeManaged.ReportCustomMetricSummary()");
 
             try
             {
@@ -1025,8 +1025,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 128, "OboeManaged.ReportCustomMetricSummary(): Failed. " + "{0};", ex.Message);
-                Scope.Trace(TracingScope.LogLevel.Error, 22, ex.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT_ERROR, "OboeManaged.ReportCustomMetricSummary(): Failed. " + "{0};", ex.Message);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1043,7 +1043,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool ReportCustomMetricIncrement(string name, int count = 1, bool hostTag = false, IDictionary<string, string> tags = null)
         {
-            Scope.Trace(TracingScope.LogLevel.Trace, 129, "OboeManaged.ReportCustomMetricIncrement()");
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT, "OboeManaged.ReportCustomMetricIncrement()");
 
             try
             {
@@ -1084,8 +1084,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 128, $"OboeManaged.ReportCustomMetricIncrement(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Error, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT_ERROR, $"OboeManaged.ReportCustomMetricIncrement(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1179,7 +1179,7 @@ namespace ValvaVio.Instrumentation
             string serviceName, bool destroyContext, string xtrace, bool sampleCustom, int customSampleRate, TracingModes customTracingMode, int customDoMetrics,
             XTraceOptions xtraceOptions, out int sampleRate, out int sampleSource, out string outXTraceId, out bool doMetrics, ref XTraceOptionsResponse xtraceOptionsResponse)
         {
-            Scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OboeManaged.SampleLayerCustom(): Invoked (Layer={0});", serviceName);
+            Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.SampleLayerCustom(): Invoked (Layer={0});", serviceName);
 
             // The out values are preset so that every early return and caught exception leaves
             // defined results: no metrics, rate and source 0, empty id.
@@ -1251,12 +1251,12 @@ namespace ValvaVio.Instrumentation
                     xtraceOptionsResponse.AuthMessage = auth_message.ToString();
                     if (ret < 0)
                     {
-                        Scope.TraceFormat(TracingScope.LogLevel.Warning, 112, "OboeManaged.SampleLayerCustom(): Request couldn't be sampled. clr_oboe_tracing_decisions failed with {0}.", ret);
+                        Scope.TraceFormat(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "OboeManaged.SampleLayerCustom(): Request couldn't be sampled. clr_oboe_tracing_decisions failed with {0}.", ret);
                         return false;
                     }
                     else if (xtraceOptions.RequestType == RequestType.Trigger && xtraceOptionsResponse.RequestProvisioned != (int)xtraceOptions.RequestType)
                     {
-                        Scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "OboeManaged.SampleLayerCustom(): Trigger request couldn't be fulfilled. StatusMessage={0}, AuthStatus={1}, AuthMessage={2}.", xtraceOptionsResponse.StatusMessage, xtraceOptionsResponse.AuthStatus, xtraceOptionsResponse.AuthMessage);
+                        Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "OboeManaged.SampleLayerCustom(): Trigger request couldn't be fulfilled. StatusMessage={0}, AuthStatus={1}, AuthMessage={2}.", xtraceOptionsResponse.StatusMessage, xtraceOptionsResponse.AuthStatus, xtraceOptionsResponse.AuthMessage);
                         return false;
                     }
                 }
@@ -1268,7 +1268,7 @@ namespace ValvaVio.Instrumentation
                         out sampleRate, out sampleSource, out doSample, out doMetricsInt);
                     if (ret < 0)
                     {
-                        Scope.TraceFormat(TracingScope.LogLevel.Warning, 112, "OboeManaged.SampleLayerCustom(): Request couldn't be sampled. clr_oboe_tracing_decisions failed with {0}.", ret);
+                        Scope.TraceFormat(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "OboeManaged.SampleLayerCustom(): Request couldn't be sampled. clr_oboe_tracing_decisions failed with {0}.", ret);
                         return false;
                     }
                 }
@@ -1302,8 +1302,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 112, $"OboeManaged.SampleLayerCustom(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, $"OboeManaged.SampleLayerCustom(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1335,12 +1335,12 @@ namespace ValvaVio.Instrumentation
         {
             try
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Trace, 103, "OboeManaged.Enter(): Invoked (Label={0} Layer={1});", label, layer);
+                Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER, "OboeManaged.Enter(): Invoked (Label={0} Layer={1});", label, layer);
 
                 // Sets the unmanaged context after changed by .NET
                 if (startTraceEnter == false && UpdateUnmanagedContext() == false)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Error, 20, "SendEnterEvent - Setting unmanaged context returned false.");
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_METHOD_TRACE, "SendEnterEvent - Setting unmanaged context returned false.");
                     return false;
                 }
 
@@ -1388,8 +1388,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 104, $"OboeManaged.Enter(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER_ERROR, $"OboeManaged.Enter(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1408,12 +1408,12 @@ namespace ValvaVio.Instrumentation
         {
             try
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OboeManaged.Leave(): Invoked (Label={0} Layer={1});", label, layer);
+                Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.Leave(): Invoked (Label={0} Layer={1});", label, layer);
 
                 // Sets the unmanaged context after changed by .NET
                 if (UpdateUnmanagedContext() == false)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Error, 20, "SendLeaveEvent - Setting unmanaged context returned false.");
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_METHOD_TRACE, "SendLeaveEvent - Setting unmanaged context returned false.");
                     return false;
                 }
 
@@ -1442,8 +1442,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 105, $"OboeManaged.Leave(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, $"OboeManaged.Leave(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1461,7 +1461,7 @@ namespace ValvaVio.Instrumentation
         {
             try
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Trace, 107, "> EndTrace({0})", layer);
+                Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE, "> EndTrace({0})", layer);
 
                 string exitEventOpId = string.Empty;
 
@@ -1479,7 +1479,7 @@ namespace ValvaVio.Instrumentation
 
                 if (Leave(layer, parameters, exitEventOpId) == false)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Error, 108, "OboeManaged.Instance.Leave() has failed.");
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, "OboeManaged.Instance.Leave() has failed.");
                     return false;
                 }
 
@@ -1514,7 +1514,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool Init(string serviceKey, string hostnameAlias, string baseLogFilePath, int ec2MetadataTimeout, string layer, string[] parameters, string proxyUrl)
         {
-            Scope.Trace(TracingScope.LogLevel.Trace, 101, string.Format("OboeManaged.Init(): Invoked (Layer={0});", layer));
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, string.Format("OboeManaged.Init(): Invoked (Layer={0});", layer));
 
             IntPtr[] parametersPass = null;
             try
@@ -1574,7 +1574,7 @@ namespace ValvaVio.Instrumentation
                 // VALVAVIO_PROXY env var overwrites the configured proxy url.
                 if (string.IsNullOrEmpty(proxy_url) == false)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Trace, 101, "OboeManaged.Init(): Overwrite ProxyUrl config variable with VALVAVIO_PROXY environment variable.");
+                    Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, "OboeManaged.Init(): Overwrite ProxyUrl config variable with VALVAVIO_PROXY environment variable.");
                     proxyUrl = proxy_url;
                 }
 
@@ -1584,7 +1584,7 @@ namespace ValvaVio.Instrumentation
                     // rejected and initialization stops before oboe is called.
                     if (proxyUrl.ToLower().IndexOf("https") != -1)
                     {
-                        Scope.Trace(TracingScope.LogLevel.Error, 101, "Using a HTTPS protocol for proxy is not supported. " + "ProxyUrl schema must be set to \'http://\'.");
+                        Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, "Using a HTTPS protocol for proxy is not supported. " + "ProxyUrl schema must be set to \'http://\'.");
                         return false;
                     }
                     else
@@ -1596,17 +1596,17 @@ namespace ValvaVio.Instrumentation
                         {
                             // hide user and password at logging
                             string proxyMasked = string.Format("{0}***@{1}", proxyUrl.Substring(0, schemeSeparator + 2), proxyUrl.Substring(at + 1));
-                            Scope.Trace(TracingScope.LogLevel.Info, 101, string.Format("Using a HTTP proxy with basic authentication. ProxyUrl={0}.", proxyMasked));
+                            Scope.Trace(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, string.Format("Using a HTTP proxy with basic authentication. ProxyUrl={0}.", proxyMasked));
                         }
                         else
                         {
-                            Scope.Trace(TracingScope.LogLevel.Info, 101, string.Format("Using a HTTP proxy with no authentication. ProxyUrl={0}.", proxyUrl));
+                            Scope.Trace(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, string.Format("Using a HTTP proxy with no authentication. ProxyUrl={0}.", proxyUrl));
                         }
                     }
                 }
                 else
                 {
-                    Scope.Trace(TracingScope.LogLevel.Info, 101, "Direct connection. Not using a HTTP proxy.");
+                    Scope.Trace(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, "Direct connection. Not using a HTTP proxy.");
                 }
 
                 // The static flag records success, and Shutdown and UpdateLogFileName rely on it
@@ -1647,8 +1647,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 102, $"Init(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT_ERROR, $"Init(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
             finally
             {
@@ -1685,7 +1685,7 @@ namespace ValvaVio.Instrumentation
             catch (Exception ex)
             {
                 Scope.Trace(TracingScope.LogLevel.Error, 0, $"OboeManaged.ProfilingInteval(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1715,7 +1715,7 @@ namespace ValvaVio.Instrumentation
             catch (Exception ex)
             {
                 Scope.TraceFormat(TracingScope.LogLevel.Error, 0, "Shutdown(): Failed. " + "{0};", ex.Message);
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1734,7 +1734,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool Diagnostic(string serviceKey, string hostnameAlias, int logLevel, string baseLogFilePath, string layer, string[] parameters)
         {
-            _scope.Trace(TracingScope.LogLevel.Trace, 101, string.Format("OboeManaged.Diagnostic(): Invoked (Layer={0});", layer));
+            _scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, string.Format("OboeManaged.Diagnostic(): Invoked (Layer={0});", layer));
 
             try
             {
@@ -1762,8 +1762,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                _scope.Trace(TracingScope.LogLevel.Error, 102, $"Diagnostic(): Failed. " + $"{ex.Message};");
-                _scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                _scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT_ERROR, $"Diagnostic(): Failed. " + $"{ex.Message};");
+                _scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1782,11 +1782,11 @@ namespace ValvaVio.Instrumentation
             if (_oboeInitialized == false)
             {
                 // Not initialized yet
-                Scope.Trace(TracingScope.LogLevel.Debug, 126, "Bypassing log file update on oboe because oboe is not initialized yet");
+                Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_UPDATE_LOG_FILE, "Bypassing log file update on oboe because oboe is not initialized yet");
                 return false;
             }
 
-            Scope.Trace(TracingScope.LogLevel.Trace, 126, string.Format("OboeManaged.UpdateLogFileName(): Invoked (baseLogFilePath={0});", baseLogFilePath));
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_UPDATE_LOG_FILE, string.Format("OboeManaged.UpdateLogFileName(): Invoked (baseLogFilePath={0});", baseLogFilePath));
 
             try
             {
@@ -1795,8 +1795,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 127, $"UpdateLogFileName(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_UPDATE_LOG_FILE_ERROR, $"UpdateLogFileName(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -1814,14 +1814,14 @@ namespace ValvaVio.Instrumentation
             IntPtr[] parametersPass = null;
             try
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OboeManaged.ReportError(): Invoked (Layer={0});", layer);
+                Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.ReportError(): Invoked (Layer={0});", layer);
 
                 // It's mandatory to have a valid context.
                 // Managed code case: UpdateManagedContext() was called by OnExceptionHandled().
                 // Unmanaged code case (HTTP module/handler): OnExceptionHandled() is called.
                 if (_instance.HasTracingContext == false)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Debug, 20, "OboeManaged.ReportError(): No context");
+                    Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.ReportError(): No context");
                     return true;
                 }
 
@@ -1829,7 +1829,7 @@ namespace ValvaVio.Instrumentation
                 // It implies that the unmanaged context was not changed outside the .NET execution flow.
                 if (UpdateUnmanagedContext() == false)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Error, 20, "ReportError - Setting unmanaged context returned false.");
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_METHOD_TRACE, "ReportError - Setting unmanaged context returned false.");
                     return false;
                 }
 
@@ -1852,8 +1852,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 115, $"OboeManaged.ReportError(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_REPORT_ERROR_ERROR, $"OboeManaged.ReportError(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
             finally
             {
@@ -1876,13 +1876,13 @@ namespace ValvaVio.Instrumentation
             IntPtr[] parametersPass = null;
             try
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OboeManaged.ReportInfo(): Invoked (Layer={0});", layer);
+                Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.ReportInfo(): Invoked (Layer={0});", layer);
 
                 // Creates a Unmanaged context to reflect the current state of the Managed context, in this case HttpContext.
                 // It implies that the unmanaged context was not changed outside the .NET execution flow.
                 if (UpdateUnmanagedContext() == false)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Error, 20, "setting unmanaged context returned false");
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_METHOD_TRACE, "setting unmanaged context returned false");
                     return false;
                 }
 
@@ -1905,8 +1905,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 114, $"OboeManaged.ReportError(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_REPORT_INFO_ERROR, $"OboeManaged.ReportError(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
             finally
             {
@@ -1980,7 +1980,7 @@ namespace ValvaVio.Instrumentation
             {
                 // xtraceContext is dereferenced here before the try body does anything else. A
                 // null context ends up in the catch block and returns false.
-                Scope.TraceFormat(TracingScope.LogLevel.Debug, 20, "OboeManaged.ReportProfileSnapshot(): Invoked; label:{0}, xtraceid:{1} edgeid{2}", label, xtraceContext.XTraceId, xtraceContext.EdgeId);
+                Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.ReportProfileSnapshot(): Invoked; label:{0}, xtraceid:{1} edgeid{2}", label, xtraceContext.XTraceId, xtraceContext.EdgeId);
 
                 // A service name given for this snapshot is added to the parameters. Otherwise no
                 // service name entry is added, and the context's custom name is not used here.
@@ -2050,7 +2050,7 @@ namespace ValvaVio.Instrumentation
                 if (retVal > 0)
                 {
                     // old agents (2.11) return always more than one
-                    Scope.Trace(TracingScope.LogLevel.Debug, 20, "clr_oboe_send_profile_raw_event returned false");
+                    Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE, "clr_oboe_send_profile_raw_event returned false");
                     return false;
                 }
 
@@ -2065,7 +2065,7 @@ namespace ValvaVio.Instrumentation
             catch (Exception ex)
             {
                 Scope.Trace(TracingScope.LogLevel.Error, 0, $"OboeManaged.ReportProfileSnapshot(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2079,7 +2079,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool SetTracingMode(TracingModes tracingMode)
         {
-            Scope.Trace(TracingScope.LogLevel.Trace, 117, string.Format("OboeManaged.SetTracingMode(): Invoked (Tracing={0});", tracingMode));
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_TRACING_MODE, string.Format("OboeManaged.SetTracingMode(): Invoked (Tracing={0});", tracingMode));
 
             try
             {
@@ -2087,8 +2087,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 118, $"OboeManaged.SetTracingMode(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_TRACING_MODE_ERROR, $"OboeManaged.SetTracingMode(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2102,7 +2102,7 @@ namespace ValvaVio.Instrumentation
         [SecuritySafeCritical]
         public virtual bool SetSampleRate(int newRate)
         {
-            Scope.Trace(TracingScope.LogLevel.Trace, 119, string.Format("OboeManaged.SetSampleRate(): Invoked (SamlingRate={0});", newRate));
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_SAMPLE_RATE, string.Format("OboeManaged.SetSampleRate(): Invoked (SamlingRate={0});", newRate));
 
             try
             {
@@ -2110,8 +2110,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 120, $"OboeManaged.SetSampleRate(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_SAMPLE_RATE_ERROR, $"OboeManaged.SetSampleRate(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2124,7 +2124,7 @@ namespace ValvaVio.Instrumentation
         /// <returns></returns>
         public virtual bool SetTriggerTraceMode(TriggerTraceModes triggerTraceMode)
         {
-            Scope.Trace(TracingScope.LogLevel.Trace, 130, string.Format("OboeManaged.SetTriggerTraceMode(): Invoked (TriggerTraceMode={0});", triggerTraceMode));
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_TRIGGER_TRACE_MODE, string.Format("OboeManaged.SetTriggerTraceMode(): Invoked (TriggerTraceMode={0});", triggerTraceMode));
 
             try
             {
@@ -2132,8 +2132,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 131, $"OboeManaged.SetTriggerTraceMode(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_TRIGGER_TRACE_MODE_ERROR, $"OboeManaged.SetTriggerTraceMode(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2152,7 +2152,7 @@ namespace ValvaVio.Instrumentation
 
             try
             {
-                Scope.Trace(TracingScope.LogLevel.Trace, 20, "OboeManaged.GenerateEventId(): Invoked.");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.GenerateEventId(): Invoked.");
 
                 StringBuilder newEventId = new StringBuilder(256);
                 // A buffer of 256 characters receives the next event id derived from the given
@@ -2163,13 +2163,13 @@ namespace ValvaVio.Instrumentation
                     return true;
                 }
 
-                Scope.Trace(TracingScope.LogLevel.Debug, 113, "clr_oboe_context_generate_event_id() failed");
+                Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "clr_oboe_context_generate_event_id() failed");
                 return false;
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 113, $"OboeManaged.GenerateEventId(): Failed to generate next trace id {ex.Message}");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, $"OboeManaged.GenerateEventId(): Failed to generate next trace id {ex.Message}");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
                 return false;
             }
         }
@@ -2187,7 +2187,7 @@ namespace ValvaVio.Instrumentation
 
             try
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "OboeManaged.CreateContext(): Invoked (Layer={0});", layer);
+                Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.CreateContext(): Invoked (Layer={0});", layer);
 
                 StringBuilder unmanagedTraceId = new StringBuilder(256);
                 // The new context is read through the string-only API with an empty layer. Both
@@ -2201,8 +2201,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 113, $"OboeManaged.CreateContext(): Failed to create a new context. {ex.Message}");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, $"OboeManaged.CreateContext(): Failed to create a new context. {ex.Message}");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2222,7 +2222,7 @@ namespace ValvaVio.Instrumentation
 
             try
             {
-                Scope.Trace(TracingScope.LogLevel.Trace, 20, "OboeManaged.GetContext(): Invoked.");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.GetContext(): Invoked.");
 
                 StringBuilder unmanagedTraceId = new StringBuilder(256);
                 StringBuilder unmanagedEdgeId = new StringBuilder(256);
@@ -2240,9 +2240,9 @@ namespace ValvaVio.Instrumentation
                 else
                 {
                     if(OBOE_ERROR == retVal) {
-                        Scope.Trace(TracingScope.LogLevel.Debug, 113, $"OboeManaged.GetContext(): Failed to retrieve context. clr_oboe_composite_context_as_string() failed with return {retVal}.");
+                        Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, $"OboeManaged.GetContext(): Failed to retrieve context. clr_oboe_composite_context_as_string() failed with return {retVal}.");
                     } else if (1==retVal) {
-                        Scope.Trace(TracingScope.LogLevel.Debug, 113, $"OboeManaged.GetContext(): No context found.");
+                        Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, $"OboeManaged.GetContext(): No context found.");
                     }
 
                     return false;
@@ -2250,8 +2250,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 113, $"OboeManaged.GetContext(): Failed to retrieve context. {ex.Message}");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, $"OboeManaged.GetContext(): Failed to retrieve context. {ex.Message}");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
                 return false;
             }
         }
@@ -2269,11 +2269,11 @@ namespace ValvaVio.Instrumentation
             // context is never set from a partial pair.
             if (XTraceContext.IsTraceIdsNotSet(context) == true)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 113, "OboeManaged.SetContext(): XTraceContext cannot be NULL or empty.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "OboeManaged.SetContext(): XTraceContext cannot be NULL or empty.");
                 return false;
             }
 
-            Scope.TraceFormat(TracingScope.LogLevel.Debug, 116, "OboeManaged.SetContext(): Invoked ({0},{1}).", string.IsNullOrEmpty(context.XTraceId) == true ? "NULL" : context.XTraceId, string.IsNullOrEmpty(context.EdgeId) == true ? "NULL" : context.EdgeId);
+            Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_CONTEXT, "OboeManaged.SetContext(): Invoked ({0},{1}).", string.IsNullOrEmpty(context.XTraceId) == true ? "NULL" : context.XTraceId, string.IsNullOrEmpty(context.EdgeId) == true ? "NULL" : context.EdgeId);
 
             try
             {
@@ -2282,8 +2282,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 109, $"OboeManaged.SetContext(): Failed to set context. {ex.Message}");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_CONTEXT_ERROR, $"OboeManaged.SetContext(): Failed to set context. {ex.Message}");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2298,14 +2298,14 @@ namespace ValvaVio.Instrumentation
         {
             try
             {
-                Scope.Trace(TracingScope.LogLevel.Trace, 110, "DestroyContext(): Invoked.");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_DESTROY_CONTEXT, "DestroyContext(): Invoked.");
 
                 return clr_oboe_context_reset() == OBOE_SUCCESS;
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 111, $"DestroyContext(): Failed. " + $"{ex.Message};");
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_DESTROY_CONTEXT_ERROR, $"DestroyContext(): Failed. " + $"{ex.Message};");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2332,7 +2332,7 @@ namespace ValvaVio.Instrumentation
                 }
 
                 int returnValue = clr_oboe_is_ready(Convert.ToUInt32(timeout));
-                _scope.TraceFormat(TracingScope.LogLevel.Debug, 129, "clr_oboe_is_ready returned {0})", returnValue);
+                _scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT, "clr_oboe_is_ready returned {0})", returnValue);
                 // The native return code is cast directly to ValvaVioServerResponse, so its
                 // values must match that enum.
                 return (ValvaVioServerResponse)returnValue;
@@ -2340,7 +2340,7 @@ namespace ValvaVio.Instrumentation
             catch (Exception ex) 
             {
                 _scope.TraceFormat(TracingScope.LogLevel.Error, 100000, "OboeManaged.IsReady(): Failed. " + "{0};", ex.Message);
-                _scope.Trace(TracingScope.LogLevel.Error, 22, ex.StackTrace);
+                _scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return ValvaVioServerResponse.Unknown;
@@ -2378,7 +2378,7 @@ namespace ValvaVio.Instrumentation
             catch (Exception ex)
             {
                 _scope.TraceFormat(TracingScope.LogLevel.Error, 100000, "OboeManaged.SetCustomTransactionName(): Failed. " + "{0};", ex.Message);
-                _scope.Trace(TracingScope.LogLevel.Debug, 22, ex.StackTrace);
+                _scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2422,7 +2422,7 @@ namespace ValvaVio.Instrumentation
             catch (Exception ex)
             {
                 Scope.TraceFormat(TracingScope.LogLevel.Error, 100000, "OboeManaged.ValidateTransformServiceKey(): Failed. " + "{0};", ex.Message);
-                Scope.Trace(TracingScope.LogLevel.Error, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
 
             return false;
@@ -2485,7 +2485,7 @@ namespace ValvaVio.Instrumentation
             // A warning is logged and empty is returned only when there is neither a current
             // context nor a non-trace id.
             if ((xtraceContext == null || XTraceContext.IsTraceIdsNotSet(xtraceContext)) && string.IsNullOrEmpty(nonTraceId)) {
-                Scope.Trace(TracingScope.LogLevel.Warning, 113, "ValvaVio.Trace.XTraceContext.Current(): Failed to get current trace Id.");
+                Scope.Trace(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "ValvaVio.Trace.XTraceContext.Current(): Failed to get current trace Id.");
                 return string.Empty;
             }
 

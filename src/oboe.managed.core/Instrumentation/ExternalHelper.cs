@@ -12,7 +12,7 @@ namespace ValvaVio.Instrumentation
     /// </summary>
     public static class ExternalHelper
     {
-        private static readonly TracingScope _scope = new TracingScope(typeof(ExternalHelper).FullName, 100000);
+        private static readonly TracingScope _scope = new TracingScope(typeof(ExternalHelper).FullName, TracingScope.EVENT_ID_TYPE_OBOE_MANAGED);
 
         /// <summary>
         /// Whether the profiler's environment variables say that automatic instrumentation is on:
@@ -22,7 +22,7 @@ namespace ValvaVio.Instrumentation
         public static bool CheckProfilerEnvironmentVariables(TracingScope scope, bool coreClr, bool framework)
         {
             bool enabled = (coreClr && IsSet("CORECLR_ENABLE_PROFILING")) || (framework && IsSet("COR_ENABLE_PROFILING"));
-            scope.TraceFormat(TracingScope.LogLevel.Debug, 303, "ExternalHelper.CheckProfilerEnvironmentVariables(): profiling enabled {0}", enabled);
+            scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_COR_PROFILING_ENABLED_REGISTRY_ERROR, "ExternalHelper.CheckProfilerEnvironmentVariables(): profiling enabled {0}", enabled);
             return enabled;
         }
 

@@ -78,7 +78,7 @@ namespace ValvaVio.Instrumentation
             // managed context is left as it was.
             if (!GetUnmanagedContext(out xTraceId, out edgeId))
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 20, "OboeManaged.Instance.UpdateManagedContext unable to get unmanaged context for updating managed context");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_METHOD_TRACE, "OboeManaged.Instance.UpdateManagedContext unable to get unmanaged context for updating managed context");
                 return false;
             }
 

@@ -27,7 +27,7 @@ namespace ValvaVio.Instrumentation
 
         static ValvaVioMiddleware()
         {
-            _scope = new TracingScope(typeof(ValvaVioMiddleware).FullName, 10000);
+            _scope = new TracingScope(typeof(ValvaVioMiddleware).FullName, TracingScope.EVENT_ID_TYPE_SCOPE_NOT_SET);
             try
             {
                 // In no-op mode no handler is created and settings keep their defaults; Invoke
@@ -151,8 +151,8 @@ namespace ValvaVio.Instrumentation
              }
             catch (Exception e)
             {
-                _scope.Trace(TracingScope.LogLevel.Debug, 30, "HttpInstrumentationModule.OnBeginRequest(): exception " + e.Message + " thrown");
-                _scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+                _scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, "HttpInstrumentationModule.OnBeginRequest(): exception " + e.Message + " thrown");
+                _scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
         }
 
@@ -296,8 +296,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception e)
             {
-                _scope.TraceFormat(TracingScope.LogLevel.Debug, 108, "getHttpKeyValues(): Failed while aggregating http key values. {0}", e.Message);
-                _scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+                _scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, "getHttpKeyValues(): Failed while aggregating http key values. {0}", e.Message);
+                _scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
             return kvs;
         }

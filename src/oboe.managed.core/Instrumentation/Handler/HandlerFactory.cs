@@ -19,6 +19,6 @@ namespace ValvaVio.Instrumentation.Handler
             return new DummyHandler();
         }
 
-        readonly static TracingScope _scope = new TracingScope(typeof(HandlerFactory).FullName, 10000);
+        readonly static TracingScope _scope = new TracingScope(typeof(HandlerFactory).FullName, TracingScope.EVENT_ID_TYPE_SCOPE_NOT_SET);
     }
 }

@@ -18,7 +18,7 @@ namespace ValvaVio.Instrumentation.Handler
 
         static TraceManager()
         {
-            _scope = new TracingScope(typeof(TraceManager).FullName, 100000);
+            _scope = new TracingScope(typeof(TraceManager).FullName, TracingScope.EVENT_ID_TYPE_OBOE_MANAGED);
             _noOperationMode = false;
             try
             {

@@ -123,7 +123,7 @@ namespace ValvaVio.Instrumentation.Internal
                 }
                 catch (Exception ex)
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.Warning, 351, "OboeInit.LoadSettings(): Cannot read {0}: {1}", path, ex.Message);
+                    scope.TraceFormat(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_CONFIG_FILE_ERROR, "OboeInit.LoadSettings(): Cannot read {0}: {1}", path, ex.Message);
                 }
 
                 _settings = settings;
@@ -131,7 +131,7 @@ namespace ValvaVio.Instrumentation.Internal
                 _sampleRateConfigs = sampleRateConfigs;
                 _applicationPool = applicationPool ?? string.Empty;
                 _settingsLoaded = true;
-                scope.TraceFormat(TracingScope.LogLevel.Debug, 350, "OboeInit.LoadSettings(): {0} settings, {1} transaction rules, {2} url sample rates from {3}",
+                scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_CONFIG_FILE_NOT_FOUND, "OboeInit.LoadSettings(): {0} settings, {1} transaction rules, {2} url sample rates from {3}",
                     settings.Count, transactionConfigs.Count, sampleRateConfigs.Count, path);
             }
         }
@@ -169,7 +169,7 @@ namespace ValvaVio.Instrumentation.Internal
                 }
                 if (string.IsNullOrEmpty(serviceKey))
                 {
-                    scope.Trace(TracingScope.LogLevel.Error, 315, "OboeInit.Init(): No service key: set VALVAVIO_SERVICE_KEY or the ServiceKey setting. The agent is not started.");
+                    scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_ACCESS_KEY_REQUIRED, "OboeInit.Init(): No service key: set VALVAVIO_SERVICE_KEY or the ServiceKey setting. The agent is not started.");
                     return false;
                 }
 
@@ -177,7 +177,7 @@ namespace ValvaVio.Instrumentation.Internal
                 if (!oboe.ValidateTransformServiceKey(ref serviceKey) ||
                     !oboe.Init(serviceKey, string.Empty, scope.BaseLogFilePath, AbstractOboeManaged.OBOE_SETTINGS_UNSET, layer, new string[0], string.Empty))
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.Error, 102, "OboeInit.Init(): The agent could not be started for layer {0}.", layer);
+                    scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT_ERROR, "OboeInit.Init(): The agent could not be started for layer {0}.", layer);
                     return false;
                 }
 
@@ -195,7 +195,7 @@ namespace ValvaVio.Instrumentation.Internal
                 }
 
                 NoOperationMode = false;
-                scope.TraceFormat(TracingScope.LogLevel.Info, 101, "OboeInit.Init(): The agent is started for layer {0}.", layer);
+                scope.TraceFormat(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, "OboeInit.Init(): The agent is started for layer {0}.", layer);
                 return true;
             }
         }
@@ -263,7 +263,7 @@ namespace ValvaVio.Instrumentation.Internal
             {
                 if (sampleRate.Key.IsMatch(url))
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.Debug, 356, "OboeInit.CheckUrlSampleRate(): {0} matches {1}", url, sampleRate.Key);
+                    scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_SAMPLE_URL_RATE_INVALID, "OboeInit.CheckUrlSampleRate(): {0} matches {1}", url, sampleRate.Key);
                     doPerformanceMeasurements = true;
                     configTracingMode = sampleRate.Value.TracingMode;
                     configSampleRate = sampleRate.Value.SampleRate;
@@ -371,7 +371,7 @@ namespace ValvaVio.Instrumentation.Internal
 
         private static TracingScope Scope
         {
-            get { return _scope ?? (_scope = new TracingScope(typeof(OboeInit).FullName, 100000)); }
+            get { return _scope ?? (_scope = new TracingScope(typeof(OboeInit).FullName, TracingScope.EVENT_ID_TYPE_OBOE_MANAGED)); }
         }
     }
 }

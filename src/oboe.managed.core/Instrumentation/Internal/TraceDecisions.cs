@@ -172,7 +172,7 @@ namespace ValvaVio.Instrumentation.Internal
 
             if (!isSampled)
             {
-                scope.Trace(TracingScope.LogLevel.Debug, 112, "SampleLayer() returned false. Not tracing this request.");
+                scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "SampleLayer() returned false. Not tracing this request.");
                 // The unsampled X-Trace ID is kept so that later code can still propagate it.
                 oboeManaged.NonTraceId = outXTraceId;
 
@@ -338,7 +338,7 @@ namespace ValvaVio.Instrumentation.Internal
 
                     if (string.IsNullOrEmpty(key))
                     {
-                        scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found empty key with value {0}. Ignore key.", value);
+                        scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: Found empty key with value {0}. Ignore key.", value);
                         continue;
                     }
 
@@ -349,7 +349,7 @@ namespace ValvaVio.Instrumentation.Internal
                         key = key.ToLower();
                         if (xtraceOptions.ParsedOptions.ContainsKey(key))
                         {
-                            scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
+                            scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
                         }
                         else
                         {
@@ -362,14 +362,14 @@ namespace ValvaVio.Instrumentation.Internal
                         // so they reach trace events via UpdateEventWithTriggerTraceData.
                         if (key.Contains(" "))
                         {
-                            scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found invalid custom key {0} with value {1}. Spaces are not allowed in key name.", key, value);
+                            scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: Found invalid custom key {0} with value {1}. Spaces are not allowed in key name.", key, value);
                             xtraceOptions.IgnoredOptions[key] = value;
                         }
                         else
                         {
                             if (xtraceOptionsResponse.CustomKeys.ContainsKey(key))
                             {
-                                scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
+                                scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
                             }
                             else
                             {
@@ -379,7 +379,7 @@ namespace ValvaVio.Instrumentation.Internal
                     }
                     else
                     {
-                        scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: found unknown key {0} with value {1}.", key, value);
+                        scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: found unknown key {0} with value {1}.", key, value);
                         xtraceOptions.IgnoredOptions[key] = value;
                     }
                 }
@@ -396,7 +396,7 @@ namespace ValvaVio.Instrumentation.Internal
                     }
                     else
                     {
-                        scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: found unknown flag {0}.", key);
+                        scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: found unknown flag {0}.", key);
                         xtraceOptions.IgnoredFlags.Add(key);
                     }
                 }
@@ -480,7 +480,7 @@ namespace ValvaVio.Instrumentation.Internal
         /// </summary>
         public static void UpdateEventWithTriggerTraceData(TracingScope scope, XTraceOptionsResponse xtraceOptionsResponse, List<string> kvps)
         {
-            scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Invoked.");
+            scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Invoked.");
 
             if (xtraceOptionsResponse == null)
                 return;
@@ -490,24 +490,24 @@ namespace ValvaVio.Instrumentation.Internal
             {
                 if (xtraceOptionsResponse.RequestProvisioned == (int)Helpers.RequestType.Trigger)
                 {
-                    scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added TriggeredTrace=true.");
+                    scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added TriggeredTrace=true.");
                     kvps.Add(new Agent.KeyValue("TriggeredTrace", "true").ToString());
                 }
                 if (!string.IsNullOrEmpty(xtraceOptionsResponse.PDKeys))
                 {
-                    scope.Trace(TracingScope.LogLevel.Trace, 20, $"HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added PDKeys={xtraceOptionsResponse.PDKeys}.");
+                    scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, $"HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added PDKeys={xtraceOptionsResponse.PDKeys}.");
                     kvps.Add(new Agent.KeyValue("PDKeys", xtraceOptionsResponse.PDKeys).ToString());
                 }
                 foreach (var customKey in xtraceOptionsResponse.CustomKeys)
                 {
-                    scope.Trace(TracingScope.LogLevel.Trace, 20, $"HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added custom key {customKey.Key}={customKey.Value}.");
+                    scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, $"HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added custom key {customKey.Key}={customKey.Value}.");
                     kvps.Add(new Agent.KeyValue(customKey.Key, customKey.Value).ToString());
                 }
             }
             catch (Exception e)
             {
-                scope.Trace(TracingScope.LogLevel.Error, 168, $"HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Failed while aggregating event data. {e.Message}");
-                scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_CREATE_EVENT_ERROR, $"HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Failed while aggregating event data. {e.Message}");
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
         }
     }

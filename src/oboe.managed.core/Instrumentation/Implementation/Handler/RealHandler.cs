@@ -27,8 +27,8 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
             }
             catch (Exception ex)
             {
-                Scope.Trace(TracingScope.LogLevel.Debug, 210, string.Format("RealHandler.RealHandler(): An error has occured creating real handler. {0}", ex.Message));
-                Scope.Trace(TracingScope.LogLevel.Debug, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_INSTRUMENTER_CREATE_INSTANCE, string.Format("RealHandler.RealHandler(): An error has occured creating real handler. {0}", ex.Message));
+                Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
 
@@ -87,7 +87,7 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
                                                     out layerSampleSource, out layerSampleRate, out isMetricEnabled, out outxTraceId, out aoTraceId,
                                                     ref xTraceOptionsResponse))
             {
-                Scope.Trace(TracingScope.LogLevel.Info, 30, "ValvaVio.Trace.ShouldTrace(): Not tracing this request.");
+                Scope.Trace(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, "ValvaVio.Trace.ShouldTrace(): Not tracing this request.");
                 return false;
             }
             else
@@ -295,14 +295,14 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
             // the agent.
             if (string.IsNullOrEmpty(name))
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 317, "ValvaVio.Trace.SummaryMetric(): metric name must not be null or empty");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_METRIC_NAME_REQUIRED, "ValvaVio.Trace.SummaryMetric(): metric name must not be null or empty");
                 return false;
             }
 
             // Agent rejection is logged at debug level only and reported as false.
             if (!AbstractOboeManaged.Instance.ReportCustomMetricSummary(name, value, count, hostTag, tags))
             {
-                Scope.Trace(TracingScope.LogLevel.Debug, 128, "ValvaVio.Trace.SummaryMetric(): Failed to report summary metric");
+                Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT_ERROR, "ValvaVio.Trace.SummaryMetric(): Failed to report summary metric");
                 return false;
             }
 
@@ -315,13 +315,13 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
             // Same name check as SummaryMetric; count defaults to one increment.
             if (string.IsNullOrEmpty(name))
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 317, "ValvaVio.Trace.IncrementMetric(): metric name must not be null or empty");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_METRIC_NAME_REQUIRED, "ValvaVio.Trace.IncrementMetric(): metric name must not be null or empty");
                 return false;
             }
 
             if (!AbstractOboeManaged.Instance.ReportCustomMetricIncrement(name, count, hostTag, tags))
             {
-                Scope.Trace(TracingScope.LogLevel.Debug, 128, "ValvaVio.Trace.IncrementMetric(): Failed to report summary metric");
+                Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_METRIC_REPORT_ERROR, "ValvaVio.Trace.IncrementMetric(): Failed to report summary metric");
                 return false;
             }
 
@@ -335,7 +335,7 @@ namespace ValvaVio.Instrumentation.Implementation.Handler
             return SetXtraceContext(traceId, edgeId, Guid.Empty);
         }
         #region misc
-        static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.Implementation.Handler", 130000);
+        static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.Implementation.Handler", TracingScope.EVENT_ID_TYPE_INSTRUMENTATION_IMPLEMENTATION_HANDLER);
         #endregion
     }
 }
