@@ -72,12 +72,12 @@ namespace ValvaVio.Instrumentation
 
         private static bool IsRunningAzure()
         {
-	       bool flag = false;
+	       bool isAzure = false;
            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WEBSITE_SITE_NAME", EnvironmentVariableTarget.Process)))
            {
-               flag = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WEBSITE_INSTANCE_ID", EnvironmentVariableTarget.Process));
+               isAzure = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WEBSITE_INSTANCE_ID", EnvironmentVariableTarget.Process));
             }
-            return flag;
+            return isAzure;
         }
 
 #pragma warning disable CA1065
